@@ -1,0 +1,36 @@
+namespace NortaNo.Windows.Core.Commands;
+
+public enum BrailleCommand
+{
+    None,
+    Backspace,
+    Enter,
+    Space,
+    ReadCharacter,
+    ReadWord,
+    ReadLine,
+    ReadParagraph,
+    ReadDocument,
+    MovePreviousCharacter,
+    MoveNextCharacter,
+    MovePreviousWord,
+    MoveNextWord,
+    MovePreviousLine,
+    MoveNextLine,
+    MovePreviousParagraph,
+    MoveNextParagraph,
+    StartSelection,
+    ClearSelection,
+    ToggleBold,
+    ToggleItalic,
+    ToggleUnderline,
+    Heading1,
+    Heading2,
+    Heading3,
+    BulletList,
+    NumberedList,
+    AlignLeft,
+    AlignCenter,
+    AlignRight,
+    NormalParagraph
+}

@@ -1,0 +1,8 @@
+namespace NortaNo.Windows.Core.Configuration;
+
+public enum TypingEchoMode
+{
+    Off,
+    Confirmation,
+    Character
+}

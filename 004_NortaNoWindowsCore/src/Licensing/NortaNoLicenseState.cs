@@ -1,0 +1,11 @@
+namespace NortaNo.Windows.Core.Licensing;
+
+public enum NortaNoLicenseState
+{
+    Unlicensed,
+    PairingPending,
+    Activated,
+    Expired,
+    InvalidDevice,
+    OfflineGrace
+}

@@ -1,0 +1,6 @@
+namespace NortaNo.Windows.Core.Licensing;
+
+public sealed record PairingPollResult(
+    PairingStatus Status,
+    SignedNortaNoLicense? License,
+    string? Message);

@@ -1,0 +1,15 @@
+namespace NortaNo.Windows.Core.Speech;
+
+/// <summary>
+/// Category of an event reported for speech feedback, covering typing and navigation.
+/// </summary>
+public enum SpeechEventKind
+{
+    Mode,
+    Character,
+    Word,
+    Deletion,
+    Formatting,
+    Navigation,
+    Error
+}
