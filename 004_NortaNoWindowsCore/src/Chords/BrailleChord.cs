@@ -2,7 +2,7 @@ namespace NortaNo.Windows.Core.Chords;
 
 public sealed record BrailleChord(
     BrailleChordKind Kind,
-    IReadOnlySet<BrailleDot> Dots,
+    IReadOnlyCollection<BrailleDot> Dots,
     DateTimeOffset StartedAt,
     DateTimeOffset CompletedAt)
 {

@@ -24,7 +24,10 @@ public enum BrailleKey
     Backspace,
     Enter,
     Space,
-    Command
+    Command,
+    Dot7 = Backspace,
+    Dot8 = Enter,
+    Dot9 = Space
 }
 
 public enum BrailleChordKind
@@ -42,5 +45,6 @@ public enum ChordResetReason
     FocusChanged,
     ModeDisabled,
     Timeout,
-    StuckKeyRecovery
+    StuckKeyRecovery,
+    NortaNoModeChange
 }

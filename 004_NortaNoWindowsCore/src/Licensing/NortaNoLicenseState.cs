@@ -7,5 +7,6 @@ public enum NortaNoLicenseState
     Activated,
     Expired,
     InvalidDevice,
-    OfflineGrace
+    OfflineGrace,
+    Active = Activated
 }

@@ -277,7 +277,7 @@ public sealed class BrailleSessionBuffer
             return new BrailleInputResult(
                 rawText,
                 BrailleCommand.None,
-                string.IsNullOrEmpty(rawText) ? null : new SpeechEvent(NortaNoSpeechFormatter.DescribeCharacter(rawText[^1], punctuationMode: true), SpeechEventKind.Character),
+                string.IsNullOrEmpty(rawText) ? null : new SpeechEvent(NortaNoSpeechFormatter.DescribeCharacter(rawText[^1], includeBlank: true), SpeechEventKind.Character),
                 suppress,
                 diagnostic);
         }
@@ -314,7 +314,7 @@ public sealed class BrailleSessionBuffer
         return new BrailleInputResult(
             appendedText,
             BrailleCommand.None,
-            string.IsNullOrEmpty(appendedText) ? null : new SpeechEvent(semanticSpeech ?? NortaNoSpeechFormatter.DescribeCharacter(appendedText[^1], punctuationMode: true), SpeechEventKind.Character),
+            string.IsNullOrEmpty(appendedText) ? null : new SpeechEvent(semanticSpeech ?? NortaNoSpeechFormatter.DescribeCharacter(appendedText[^1], includeBlank: true), SpeechEventKind.Character),
             suppress,
             diagnostic);
     }
@@ -472,7 +472,7 @@ public sealed class BrailleSessionBuffer
         var inserted = ResolveInsertedTextDifference(previousText, nextText);
         return string.IsNullOrEmpty(inserted)
             ? null
-            : new SpeechEvent(semanticSpeech ?? NortaNoSpeechFormatter.DescribeCharacter(inserted[^1], punctuationMode: true), SpeechEventKind.Character);
+            : new SpeechEvent(semanticSpeech ?? NortaNoSpeechFormatter.DescribeCharacter(inserted[^1], includeBlank: true), SpeechEventKind.Character);
     }
 
     /// <summary>

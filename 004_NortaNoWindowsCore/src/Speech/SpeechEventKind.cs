@@ -11,5 +11,12 @@ public enum SpeechEventKind
     Deletion,
     Formatting,
     Navigation,
-    Error
+    Error,
+    Generic,
+    DeletedCharacter,
+    Deleted,
+    Enter,
+    Alert,
+    Line,
+    Text
 }

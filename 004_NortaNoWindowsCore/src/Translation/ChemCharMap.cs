@@ -8,7 +8,9 @@ namespace NortaNo.Windows.Core.Translation;
 public enum BrailleCode
 {
     Ueb,
-    Seb
+    Seb,
+    QUERTY,
+    UEB = Ueb
 }
 
 /// <summary>

@@ -1,0 +1,81 @@
+using NortaNo.Windows.Core;
+using NortaNo.Windows.Core.Chords;
+using NortaNo.Windows.Core.Commands;
+using NortaNo.Windows.Core.Translation;
+using Xunit;
+
+namespace NortaNo.Windows.Tests.Core;
+
+public sealed class BrailleInputEngineTests
+{
+    private readonly BrailleInputEngine engine = new(new BrailleChordStateMachine(), new LibLouisBrailleTranslator());
+    private DateTimeOffset now = DateTimeOffset.UtcNow;
+
+    [Fact]
+    public void Grade1ChordsTypeLettersCapitalsPunctuationAndActions()
+    {
+        Assert.Equal("a", Chord(BrailleKey.Dot1).TextToInsert);
+        var b = Chord(BrailleKey.Dot1, BrailleKey.Dot2);
+        Assert.Equal("b", b.TextToInsert);
+        Assert.Equal("b", b.Speech!.Text);
+
+        Assert.Null(Chord(BrailleKey.Dot6).TextToInsert);
+        Assert.Equal("A", Chord(BrailleKey.Dot1).TextToInsert);
+
+        // Dot 5 starts "(" and other symbols, so nothing is typed until the next cell.
+        Assert.Null(Chord(BrailleKey.Dot5).TextToInsert);
+        var bracket = Chord(BrailleKey.Dot1, BrailleKey.Dot2, BrailleKey.Dot6);
+        Assert.Equal("(", bracket.TextToInsert);
+        Assert.Equal("open bracket", bracket.Speech!.Text);
+
+        Assert.Equal(BrailleCommand.DeleteBackward, Tap(BrailleKey.Dot7).Command);
+        Assert.Equal(BrailleCommand.Space, Tap(BrailleKey.Dot9).Command);
+        Assert.Equal(BrailleCommand.InsertNewline, Tap(BrailleKey.Dot8).Command);
+    }
+
+    [Fact]
+    public void Grade2ShowsLettersThenCommitsTheContractionOnSpace()
+    {
+        engine.SetTranslationProfile(BrailleCode.QUERTY, BrailleGrade.Grade2);
+
+        // "⠃" alone is the word sign for "but".
+        var wordSign = Chord(BrailleKey.Dot1, BrailleKey.Dot2);
+        Assert.Equal("but", wordSign.TextToInsert);
+        Assert.Equal(0, wordSign.ReplacePreviousCharacterCount);
+
+        // A second cell shows the literal letters "bt" in place of the three shown characters.
+        var letters = Chord(BrailleKey.Dot2, BrailleKey.Dot3, BrailleKey.Dot4, BrailleKey.Dot5);
+        Assert.Equal("bt", letters.TextToInsert);
+        Assert.Equal(3, letters.ReplacePreviousCharacterCount);
+
+        var committed = Tap(BrailleKey.Dot9);
+        Assert.Equal(2, committed.ReplacePreviousCharacterCount);
+        Assert.Equal(committed.Speech!.Text + " ", committed.TextToInsert);
+        Assert.Equal(BrailleGrade.Grade2, engine.Grade);
+    }
+
+    private BrailleInputResult Chord(params BrailleKey[] keys)
+    {
+        foreach (var key in keys)
+        {
+            engine.KeyDown(key, Next());
+        }
+
+        BrailleInputResult result = null!;
+        foreach (var key in keys)
+        {
+            result = engine.KeyUp(key, Next());
+        }
+
+        return result;
+    }
+
+    private BrailleInputResult Tap(BrailleKey key)
+    {
+        var result = engine.KeyDown(key, Next());
+        engine.KeyUp(key, Next());
+        return result;
+    }
+
+    private DateTimeOffset Next() => now = now.AddMilliseconds(10);
+}
