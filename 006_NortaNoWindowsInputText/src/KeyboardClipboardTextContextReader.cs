@@ -231,7 +231,7 @@ public sealed class KeyboardClipboardTextContextReader(IDiagnosticLog? log = nul
             return null;
         }
 
-        var normalized = text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+        var normalized = text.Replace("\r\n", "\n").Replace('\r', '\n');
         return normalized.Length == 0 ? null : normalized;
     }
 }

@@ -347,7 +347,7 @@ public sealed class NortaNoTextNavigationEngine
         // unlike the capitalised edge messages.
         var speech = character is '\r' or '\n'
             ? backward ? "previous line" : "next line"
-            : NortaNoSpeechFormatter.DescribeCharacter(character, announceCharacterEcho: true);
+            : NortaNoSpeechFormatter.DescribeCharacter(character, includeBlank: true);
         return Result(snapshot, target, speech, character is '\r' or '\n' ? SpeechEventKind.Text : SpeechEventKind.Character);
     }
 
@@ -355,7 +355,7 @@ public sealed class NortaNoTextNavigationEngine
     {
         return new TextNavigationResult(
             Handled: true,
-            Target: Math.Clamp(target, 0, snapshot.Text.Length),
+            TargetCaret: Math.Clamp(target, 0, snapshot.Text.Length),
             Speech: speech,
             SpeechKind: speechKind);
     }
@@ -421,7 +421,7 @@ public sealed class NortaNoTextNavigationEngine
             return new NavigationUnit(end, NormalizeUnitWord(text[caret..end]), NavigationUnitKind.Word);
         }
 
-        return new NavigationUnit(caret + 1, NortaNoSpeechFormatter.DescribeCharacter(character, announceCharacterEcho: true), NavigationUnitKind.Character);
+        return new NavigationUnit(caret + 1, NortaNoSpeechFormatter.DescribeCharacter(character, includeBlank: true), NavigationUnitKind.Character);
     }
 
     /// <summary>
@@ -506,7 +506,7 @@ public sealed class NortaNoTextNavigationEngine
         if (character == '\n')
             return "Previous line.";
 
-        return NortaNoSpeechFormatter.DescribeCharacter(character, announceCharacterEcho: true);
+        return NortaNoSpeechFormatter.DescribeCharacter(character, includeBlank: true);
     }
 
     private static string NormalizeUnitWord(string text)

@@ -110,6 +110,34 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         return new AdapterCommandResult(true);
     }
 
+    public AdapterCommandResult ExecuteCommand(BrailleCommand command)
+    {
+        return command switch
+        {
+            BrailleCommand.DeleteBackward => this.Backspace(),
+            BrailleCommand.InsertNewline => this.Enter(),
+            BrailleCommand.Space => this.Space(),
+            BrailleCommand.MoveCaretLeft => this.MovePreviousCharacter(),
+            BrailleCommand.MoveCaretRight => this.MoveNextCharacter(),
+            BrailleCommand.PreviousWord => this.MovePreviousWord(),
+            BrailleCommand.NextWord => this.MoveNextWord(),
+            BrailleCommand.PreviousLine => this.NavigateClearingPreview(this.textNavigator.MovePreviousLine, this.TryPreviousPhysicalLine, "No previous line."),
+            BrailleCommand.NextLine => this.NavigateClearingPreview(this.textNavigator.MoveNextLine, this.TryNextPhysicalLine, "No next line."),
+            BrailleCommand.MovePreviousParagraph => this.NavigateClearingPreview(this.textNavigator.MovePreviousParagraph, this.TryPreviousParagraph, "No previous paragraph."),
+            BrailleCommand.MoveNextParagraph => this.NavigateClearingPreview(this.textNavigator.MoveNextParagraph, this.TryNextParagraph, "No next paragraph."),
+            BrailleCommand.ReadPreviousWord or BrailleCommand.PracticeCurrentWord => this.TryPreviewPreviousWordFromSnapshot() ?? Unavailable(command),
+            BrailleCommand.PracticeCurrentOrPreviousWord => this.TryMovePreviousWordFromSnapshot() ?? Unavailable(command),
+            BrailleCommand.PracticeCurrentOrNextWord => this.TryMoveNextWordFromSnapshot() ?? Unavailable(command),
+            BrailleCommand.ReadWholeDocument => this.SpeakTextUnit(this.ReadFocused(reader => reader.GetDocumentText), SpeechEventKind.Text, "No text."),
+            _ => Unavailable(command)
+        };
+    }
+
+    private static AdapterCommandResult Unavailable(BrailleCommand command)
+    {
+        return new AdapterCommandResult(false, $"{command} is not available in this control.", true);
+    }
+
     private AdapterCommandResult Backspace()
     {
         this.ClearNavigationPreview();
@@ -133,7 +161,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
             : NortaNoSpeechFormatter.DescribeDeletedCharacter(deletedCharacter.Value);
         return new AdapterCommandResult(
             true,
-            speech: new SpeechEvent(speech, SpeechEventKind.Deleted));
+            Speech: new SpeechEvent(speech, SpeechEventKind.Deleted));
     }
 
     private AdapterCommandResult Enter()
@@ -146,7 +174,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         {
             return new AdapterCommandResult(
                 this.textInjector.Enter(),
-                speech: new SpeechEvent(completedWord, SpeechEventKind.Word));
+                Speech: new SpeechEvent(completedWord, SpeechEventKind.Word));
         }
 
         return new AdapterCommandResult(this.textInjector.Enter());
@@ -167,7 +195,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         {
             return new AdapterCommandResult(
                 true,
-                speech: new SpeechEvent(completedWord, SpeechEventKind.Word));
+                Speech: new SpeechEvent(completedWord, SpeechEventKind.Word));
         }
 
         return new AdapterCommandResult(true);
@@ -345,14 +373,14 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         this.currentTypedWord = string.Empty;
         return new AdapterCommandResult(
             true,
-            speech: new SpeechEvent(navigation.Speech, navigation.SpeechKind));
+            Speech: new SpeechEvent(navigation.Speech, navigation.SpeechKind));
     }
 
     private AdapterCommandResult SpeakNavigationCharacter(string text, string fallback, bool backward)
     {
         if (string.IsNullOrEmpty(text))
         {
-            return new AdapterCommandResult(true, speech: new SpeechEvent(fallback, SpeechEventKind.Line));
+            return new AdapterCommandResult(true, Speech: new SpeechEvent(fallback, SpeechEventKind.Line));
         }
 
         var character = text[0];
@@ -363,7 +391,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
         return new AdapterCommandResult(
             true,
-            speech: new SpeechEvent(announcement, SpeechEventKind.Character));
+            Speech: new SpeechEvent(announcement, SpeechEventKind.Character));
     }
 
     private AdapterCommandResult SpeakTextUnit(
@@ -388,7 +416,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
             value = NortaNoSpeechFormatter.NormalizeLine(text) ?? fallback;
         }
 
-        return new AdapterCommandResult(true, speech: new SpeechEvent(value, kind));
+        return new AdapterCommandResult(true, Speech: new SpeechEvent(value, kind));
     }
 
     private AdapterCommandResult SpeakNavigationWordWithAttachedPunctuation(
@@ -401,7 +429,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
                 string.IsNullOrWhiteSpace(normalizedWord) ? null : normalizedWord + punctuationSuffix)
             ?? fallback;
 
-        return new AdapterCommandResult(true, speech: new SpeechEvent(combined, SpeechEventKind.Word));
+        return new AdapterCommandResult(true, Speech: new SpeechEvent(combined, SpeechEventKind.Word));
     }
 
     private string MoveAcrossAttachedTrailingPunctuationAfterNativeWordMove()
@@ -436,7 +464,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         var word = FindWordBeforeOrTouching(snapshot.Text, caret);
         if (word is null)
         {
-            return new AdapterCommandResult(true, speech: new SpeechEvent("No previous word.", SpeechEventKind.Word));
+            return new AdapterCommandResult(true, Speech: new SpeechEvent("No previous word.", SpeechEventKind.Word));
         }
 
         return this.SpeakTextUnit(
@@ -544,7 +572,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
         return new AdapterCommandResult(
             true,
-            speech: new SpeechEvent(unit.Speech, unit.Kind is NavigationUnitKind.LineBoundary or NavigationUnitKind.DocumentBoundary ? SpeechEventKind.Line : kind));
+            Speech: new SpeechEvent(unit.Speech, unit.Kind is NavigationUnitKind.LineBoundary or NavigationUnitKind.DocumentBoundary ? SpeechEventKind.Line : kind));
     }
 
     private bool MoveToCaret(TextContextSnapshot snapshot, int target)
@@ -644,7 +672,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
                 return new AdapterCommandResult(
                     true,
-                    speech: new SpeechEvent("Previous line.", SpeechEventKind.Line));
+                    Speech: new SpeechEvent("Previous line.", SpeechEventKind.Line));
             }
 
             this.pendingBoundaryPause = new BoundaryPause
@@ -655,7 +683,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
             };
             return new AdapterCommandResult(
                 true,
-                speech: new SpeechEvent("Start of line.", SpeechEventKind.Line));
+                Speech: new SpeechEvent("Start of line.", SpeechEventKind.Line));
         }
 
         if (direction > 0 && caret == line.end && caret < text.Length && HasSpeakableLineText(text, line))
@@ -672,7 +700,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
                 return new AdapterCommandResult(
                     true,
-                    speech: new SpeechEvent("Next line.", SpeechEventKind.Line));
+                    Speech: new SpeechEvent("Next line.", SpeechEventKind.Line));
             }
 
             this.pendingBoundaryPause = new BoundaryPause
@@ -683,7 +711,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
             };
             return new AdapterCommandResult(
                 true,
-                speech: new SpeechEvent("End of line.", SpeechEventKind.Line));
+                Speech: new SpeechEvent("End of line.", SpeechEventKind.Line));
         }
 
         this.ClearBoundaryPause();
@@ -1052,7 +1080,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
             };
             return new AdapterCommandResult(
                 true,
-                speech: new SpeechEvent("Start of line.", SpeechEventKind.Line));
+                Speech: new SpeechEvent("Start of line.", SpeechEventKind.Line));
         }
 
         if (direction > 0 && caret == lineEnd && caret < text.Length)
@@ -1065,7 +1093,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
             };
             return new AdapterCommandResult(
                 true,
-                speech: new SpeechEvent("End of line.", SpeechEventKind.Line));
+                Speech: new SpeechEvent("End of line.", SpeechEventKind.Line));
         }
 
         return null;

@@ -1,0 +1,59 @@
+using System.Diagnostics;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NortaNo.Windows.Tests;
+
+/// <summary>
+/// A fresh stand-in desktop folder (see stubs/) for one test: the focused field, the keyboard and
+/// the speech transcript.
+/// </summary>
+public sealed class StandInDesktop : IDisposable
+{
+    public StandInDesktop()
+    {
+        Folder = Path.Combine(Path.GetTempPath(), "nortano-desktop-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Folder);
+        Environment.SetEnvironmentVariable("NORTANO_DESKTOP", Folder);
+        Focus("process=notepad\ncontrol=Edit\nclass=Edit\nwindow=7");
+        SetField(string.Empty, 0);
+    }
+
+    public string Folder { get; }
+
+    public string Text => File.ReadAllText(Path.Combine(Folder, "text"));
+
+    public int Caret => int.Parse(File.ReadAllText(Path.Combine(Folder, "caret")));
+
+    public string[] Speech => File.Exists(Path.Combine(Folder, "speech")) ? File.ReadAllLines(Path.Combine(Folder, "speech")) : [];
+
+    public void Focus(string lines) => File.WriteAllText(Path.Combine(Folder, "focus"), lines);
+
+    public void SetField(string text, int caret)
+    {
+        File.WriteAllText(Path.Combine(Folder, "text"), text);
+        File.WriteAllText(Path.Combine(Folder, "caret"), caret.ToString());
+    }
+
+    public void Keys(params string[] lines) => File.AppendAllLines(Path.Combine(Folder, "keys"), lines);
+
+    /// <summary>Presses the keys together, then releases them in the same order.</summary>
+    public void Chord(params int[] virtualKeys) =>
+        Keys([.. virtualKeys.Select(key => $"down {key}"), .. virtualKeys.Select(key => $"up {key}")]);
+
+    public static void WaitUntil(Func<bool> condition, int milliseconds = 3000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.ElapsedMilliseconds < milliseconds, "The stand-in desktop did not reach the expected state.");
+            Thread.Sleep(10);
+        }
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(Folder, recursive: true);
+    }
+}
