@@ -28,7 +28,14 @@ public sealed class StandInDesktop : IDisposable
 
     public string[] Speech => File.Exists(Path.Combine(Folder, "speech")) ? File.ReadAllLines(Path.Combine(Folder, "speech")) : [];
 
-    public void Focus(string lines) => File.WriteAllText(Path.Combine(Folder, "focus"), lines);
+    /// <summary>Replaces the focus file whole, so the focus watcher never reads half of it.</summary>
+    public void Focus(string lines)
+    {
+        var path = Path.Combine(Folder, "focus");
+        File.WriteAllText(path + ".new", lines);
+        File.Delete(path);
+        File.Move(path + ".new", path);
+    }
 
     public void SetField(string text, int caret)
     {

@@ -64,6 +64,12 @@ namespace System.Windows.Automation
         }
     }
 
+    public sealed class AutomationFocusChangedEventArgs : AutomationEventArgs
+    {
+    }
+
+    public delegate void AutomationFocusChangedEventHandler(object sender, AutomationFocusChangedEventArgs e);
+
     public static class Automation
     {
         private static readonly List<AutomationFocusChangedEventHandler> Handlers = new();
@@ -190,7 +196,7 @@ namespace System.Windows.Automation
                 return running[0].Id;
             }
 
-            var path = Path.Combine(Folder, "processes", name);
+            var path = Path.Combine(Path.GetTempPath(), "nortano-stand-in-processes", name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             if (!File.Exists(path))
             {

@@ -49,12 +49,6 @@ namespace System.Windows.Automation
     {
     }
 
-    public sealed class AutomationFocusChangedEventArgs : AutomationEventArgs
-    {
-    }
-
-    public delegate void AutomationFocusChangedEventHandler(object sender, AutomationFocusChangedEventArgs e);
-
     public class ElementNotAvailableException : InvalidOperationException
     {
     }

@@ -1,15 +1,9 @@
 /*
- * Stand-in for kernel32.dll on the stand-in desktop (not Windows): module handles and loading a
- * library by path, done with dlopen/dlsym.
+ * Stand-in for kernel32.dll on the stand-in desktop (not Windows): loading a library by path, done with dlopen/dlsym.
  */
 #include <dlfcn.h>
 #include <stdint.h>
 #include <stdlib.h>
-
-void *GetModuleHandle(const uint16_t *name)
-{
-    return name ? NULL : dlopen(NULL, RTLD_LAZY);
-}
 
 void *LoadLibraryW(const uint16_t *path)
 {

@@ -150,14 +150,13 @@ static void press(uint16_t vk, int down, uint32_t flags, uint16_t unit)
         type_into_field(vk, unit);
 }
 
+static FILE *keyboard;
+
 static void *read_keyboard(void *argument)
 {
     int generation = (int)(intptr_t)argument;
-    char path[4096], line[128];
-    desktop_path(path, sizeof path, "keys");
-    FILE *file = fopen(path, "a+");
-    if (!file) return NULL;
-    fseek(file, 0, SEEK_END);
+    FILE *file = keyboard;
+    char line[128];
     while (generation == hook_generation) {
         long position = ftell(file);
         if (fgets(line, sizeof line, file) && strchr(line, '\n')) {
@@ -178,7 +177,12 @@ static void *read_keyboard(void *argument)
 void *SetWindowsHookEx(int type, hook_procedure procedure, void *module, uint32_t thread_id)
 {
     pthread_t thread;
+    char path[4096];
     if (type != 13 || hook) { errno = EINVAL; return NULL; }
+    /* Only keys appended from now on are read. */
+    desktop_path(path, sizeof path, "keys");
+    if (!(keyboard = fopen(path, "a+"))) return NULL;
+    fseek(keyboard, 0, SEEK_END);
     hook = procedure;
     pthread_create(&thread, NULL, read_keyboard, (void *)(intptr_t)++hook_generation);
     pthread_detach(thread);

@@ -61,4 +61,32 @@ public sealed class AdapterTests : IDisposable
         Assert.False(unsupported.Handled);
         Assert.True(unsupported.ShouldSpeakMessage);
     }
+
+    [Fact]
+    public void GenericAdapterNavigatesAndReadsTheField()
+    {
+        var adapter = new GenericEditAdapter(new SendInputTextInjector(), new UiAutomationTextContextReader(), new SendKeysTextNavigator());
+        adapter.CanHandle(field);
+        desktop.SetField("ab cd\nef", 5);
+        string Speak(BrailleCommand command)
+        {
+            var result = adapter.ExecuteCommand(command);
+            return result.Speech?.Text ?? result.Message!;
+        }
+
+        Assert.Equal("ab cd\nef", Speak(BrailleCommand.ReadWholeDocument));
+        Assert.Equal("cd", Speak(BrailleCommand.ReadPreviousWord));
+        Assert.Equal("d", Speak(BrailleCommand.MoveCaretLeft));
+        Assert.Equal("cd", Speak(BrailleCommand.PreviousWord));
+        Assert.Equal("End of line.", Speak(BrailleCommand.MoveCaretRight));
+        Assert.Equal("Next line.", Speak(BrailleCommand.MoveCaretRight));
+
+        desktop.SetField("ab cd\nef", 0);
+        Assert.Equal("Start of document.", Speak(BrailleCommand.MoveCaretLeft));
+        Assert.Equal("a", Speak(BrailleCommand.MoveCaretRight));
+        desktop.SetField("ab cd\nef", 8);
+        Assert.Equal("End of line.", Speak(BrailleCommand.MoveCaretRight));
+        Assert.Equal("End of document.", Speak(BrailleCommand.MoveCaretRight));
+        Assert.Equal("ef", Speak(BrailleCommand.PreviousLine));
+    }
 }

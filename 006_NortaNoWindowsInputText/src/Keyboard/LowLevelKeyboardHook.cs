@@ -67,7 +67,7 @@ public sealed class LowLevelKeyboardHook : IDisposable
             return;
         }
 
-        hookHandle = SetWindowsHookEx(WhKeyboardLl, hookProcedure, GetModuleHandle(null), 0);
+        hookHandle = SetWindowsHookEx(WhKeyboardLl, hookProcedure, IntPtr.Zero, 0);
         if (hookHandle == IntPtr.Zero)
         {
             throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -145,7 +145,4 @@ public sealed class LowLevelKeyboardHook : IDisposable
 
     [DllImport("user32.dll")]
     private static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr message, ref KeyboardHookData data);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr GetModuleHandle(string? moduleName);
 }
