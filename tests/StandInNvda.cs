@@ -1,0 +1,57 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+namespace NortaNo.Windows.Tests;
+
+/// <summary>
+/// The NVDA stand-in (see stubs/nvda) copied beside the tests: registered for one test, stopped
+/// and unregistered after it.
+/// </summary>
+public sealed class StandInNvda : IDisposable
+{
+    public StandInNvda(bool registered = true)
+    {
+        Stop();
+        Register(registered);
+    }
+
+    public static string Folder => Path.Combine(AppContext.BaseDirectory, "nvda");
+
+    public static bool IsRunning => Process.GetProcessesByName("nvda").Length > 0;
+
+    /// <summary>Keeps NVDA's and NortaNo's user folders of the test run out of the real ones.</summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryUserFolders()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "nortano-tests-home-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+    }
+
+    public void Start()
+    {
+        Process.Start(Path.Combine(Folder, "nvda.exe"))!.Dispose();
+        StandInDesktop.WaitUntil(() => IsRunning);
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        Register(false);
+    }
+
+    private static void Stop()
+    {
+        foreach (var process in Process.GetProcessesByName("nvda"))
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+
+    private static void Register(bool registered)
+    {
+        using var register = Process.Start("bash", $"\"{Path.Combine(Folder, "register")}\"{(registered ? string.Empty : " --remove")}")!;
+        register.WaitForExit();
+    }
+}
