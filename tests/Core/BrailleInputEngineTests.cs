@@ -42,15 +42,17 @@ public sealed class BrailleInputEngineTests
         var wordSign = Chord(BrailleKey.Dot1, BrailleKey.Dot2);
         Assert.Equal("but", wordSign.TextToInsert);
         Assert.Equal(0, wordSign.ReplacePreviousCharacterCount);
+        var deleted = Tap(BrailleKey.Dot7);
+        Assert.Equal((string.Empty, 3, "letter b deleted"), (deleted.TextToInsert, deleted.ReplacePreviousCharacterCount, deleted.Speech!.Text));
 
-        // A second cell shows the literal letters "bt" in place of the three shown characters.
-        var letters = Chord(BrailleKey.Dot2, BrailleKey.Dot3, BrailleKey.Dot4, BrailleKey.Dot5);
-        Assert.Equal("bt", letters.TextToInsert);
-        Assert.Equal(3, letters.ReplacePreviousCharacterCount);
+        // "⠁⠃" shows its letters until Space commits it as the short form "about".
+        Assert.Equal("a", Chord(BrailleKey.Dot1).TextToInsert);
+        var letters = Chord(BrailleKey.Dot1, BrailleKey.Dot2);
+        Assert.Equal(("ab", 1), (letters.TextToInsert, letters.ReplacePreviousCharacterCount));
 
         var committed = Tap(BrailleKey.Dot9);
-        Assert.Equal(2, committed.ReplacePreviousCharacterCount);
-        Assert.Equal(committed.Speech!.Text + " ", committed.TextToInsert);
+        Assert.Equal(("about ", 2), (committed.TextToInsert, committed.ReplacePreviousCharacterCount));
+        Assert.Equal("about", committed.Speech!.Text);
         Assert.Equal(BrailleGrade.Grade2, engine.Grade);
     }
 

@@ -351,7 +351,7 @@ public sealed class BrailleInputModeController
                 {
                     var deleted = preReadDeletedCharacter.Value;
                     log?.Info($"Using pre-read deleted character for speech: {LogPrivacy.Text(deleted)}");
-                    speechCoordinator.Publish(new SpeechEvent(NortaNoSpeechFormatter.DescribeDeletedCharacter(deleted), SpeechEventKind.DeletedCharacter, interrupt: true));
+                    speechCoordinator.Publish(new SpeechEvent(NortaNoSpeechFormatter.DescribeDeletedCharacter(deleted), SpeechEventKind.DeletedCharacter, Interrupt: true));
                     // Returning here skips adapter messages and the generic speech below, so a
                     // deletion is spoken exactly once.
                     return;
@@ -390,7 +390,7 @@ public sealed class BrailleInputModeController
                 speechCoordinator.Publish(punctuationSpeech);
             }
 
-            speech = new SpeechEvent("enter", SpeechEventKind.Enter, interrupt: punctuationSpeech is null);
+            speech = new SpeechEvent("enter", SpeechEventKind.Enter, Interrupt: punctuationSpeech is null);
         }
 
         // Scratching the last entry with no adapter speech announces the word now before the
@@ -655,7 +655,7 @@ public sealed class BrailleInputModeController
             if (navigationPreviewCommand != BrailleCommand.MoveCaretRight)
             {
                 navigationPreviewCommand = BrailleCommand.MoveCaretRight;
-                speechCoordinator.Publish(new SpeechEvent("End of line.", SpeechEventKind.Enter, interrupt: true));
+                speechCoordinator.Publish(new SpeechEvent("End of line.", SpeechEventKind.Enter, Interrupt: true));
                 return true;
             }
 
@@ -664,7 +664,7 @@ public sealed class BrailleInputModeController
             // so later input lines up with the new caret.
             engine.SetBrailleCursorFromVisibleIndex(Math.Min(text.Length, lineEnd + 1));
             DispatchCommand(cmd, adapter);
-            speechCoordinator.Publish(new SpeechEvent("Next line.", SpeechEventKind.Enter, interrupt: true));
+            speechCoordinator.Publish(new SpeechEvent("Next line.", SpeechEventKind.Enter, Interrupt: true));
             return true;
         }
 
@@ -675,14 +675,14 @@ public sealed class BrailleInputModeController
             if (navigationPreviewCommand != BrailleCommand.MoveCaretLeft)
             {
                 navigationPreviewCommand = BrailleCommand.MoveCaretLeft;
-                speechCoordinator.Publish(new SpeechEvent("Start of line.", SpeechEventKind.Enter, interrupt: true));
+                speechCoordinator.Publish(new SpeechEvent("Start of line.", SpeechEventKind.Enter, Interrupt: true));
                 return true;
             }
 
             navigationPreviewCommand = BrailleCommand.None;
             engine.SetBrailleCursorFromVisibleIndex(Math.Max(0, lineStart - 1));
             DispatchCommand(cmd, adapter);
-            speechCoordinator.Publish(new SpeechEvent("Previous line.", SpeechEventKind.Enter, interrupt: true));
+            speechCoordinator.Publish(new SpeechEvent("Previous line.", SpeechEventKind.Enter, Interrupt: true));
             return true;
         }
 
@@ -966,7 +966,7 @@ public sealed class BrailleInputModeController
         {
             var preDeleted = preDeletedCharacter.Value;
             log?.Info("Using pre-read deleted character: " + LogPrivacy.Text(preDeleted));
-            return new SpeechEvent(NortaNoSpeechFormatter.DescribeDeletedCharacter(preDeleted), SpeechEventKind.DeletedCharacter, interrupt: true);
+            return new SpeechEvent(NortaNoSpeechFormatter.DescribeDeletedCharacter(preDeleted), SpeechEventKind.DeletedCharacter, Interrupt: true);
         }
 
         // Three reads 20 ms apart let the control catch up after the delete; if all fail, a plain
@@ -978,14 +978,14 @@ public sealed class BrailleInputModeController
             {
                 var actual = removedCharacter.Value;
                 log?.Info($"Context deletion read succeeded: {LogPrivacy.Text(actual)}. attempt={attempt}");
-                return new SpeechEvent(NortaNoSpeechFormatter.DescribeDeletedCharacter(actual), SpeechEventKind.DeletedCharacter, interrupt: true);
+                return new SpeechEvent(NortaNoSpeechFormatter.DescribeDeletedCharacter(actual), SpeechEventKind.DeletedCharacter, Interrupt: true);
             }
 
             Thread.Sleep(20);
         }
 
         log?.Info("Context deletion read failed; falling back to generic deletion speech.");
-        return new SpeechEvent("deleted", SpeechEventKind.DeletedCharacter, interrupt: true);
+        return new SpeechEvent("deleted", SpeechEventKind.DeletedCharacter, Interrupt: true);
     }
 
     private SpeechEvent? CreateWordSpeech(BrailleCommand command)
@@ -1002,7 +1002,7 @@ public sealed class BrailleInputModeController
             {
                 var word = NortaNoSpeechFormatter.NormalizeWord(raw) ?? raw;
                 log?.Info($"Context word read succeeded: {LogPrivacy.Text(word)}. attempt={attempt}");
-                return new SpeechEvent(word, SpeechEventKind.Word, interrupt: true);
+                return new SpeechEvent(word, SpeechEventKind.Word, Interrupt: true);
             }
 
             Thread.Sleep(20);
@@ -1023,7 +1023,7 @@ public sealed class BrailleInputModeController
                 return null;
             }
 
-            return new SpeechEvent(raw, SpeechEventKind.Word, interrupt: true);
+            return new SpeechEvent(raw, SpeechEventKind.Word, Interrupt: true);
         }
         catch
         {
@@ -1042,7 +1042,7 @@ public sealed class BrailleInputModeController
                 return null;
             }
 
-            return new SpeechEvent(raw, SpeechEventKind.Word, interrupt: true);
+            return new SpeechEvent(raw, SpeechEventKind.Word, Interrupt: true);
         }
         catch
         {
@@ -1060,7 +1060,7 @@ public sealed class BrailleInputModeController
         if (!string.IsNullOrWhiteSpace(tracked))
         {
             log?.Info("Completed word from controller tracker: " + LogPrivacy.Text(tracked) + ".");
-            return new SpeechEvent(tracked, SpeechEventKind.Word, interrupt: true);
+            return new SpeechEvent(tracked, SpeechEventKind.Word, Interrupt: true);
         }
 
         var snapshotSpeech = TryCreateCompletedWordSpeechFromFocusedSnapshot();
@@ -1094,7 +1094,7 @@ public sealed class BrailleInputModeController
             }
 
             log?.Info("Completed word from focused snapshot: " + LogPrivacy.Text(word) + ".");
-            return new SpeechEvent(word, SpeechEventKind.Word, interrupt: true);
+            return new SpeechEvent(word, SpeechEventKind.Word, Interrupt: true);
         }
         catch
         {
@@ -1114,7 +1114,7 @@ public sealed class BrailleInputModeController
             {
                 var actual = character.Value;
                 log?.Info($"Context character read succeeded: {LogPrivacy.Text(actual)}. attempt={attempt}");
-                return new SpeechEvent(NortaNoSpeechFormatter.DescribeCharacter(actual, true), SpeechEventKind.Character, interrupt: true);
+                return new SpeechEvent(NortaNoSpeechFormatter.DescribeCharacter(actual, true), SpeechEventKind.Character, Interrupt: true);
             }
 
             Thread.Sleep(20);
@@ -1151,7 +1151,7 @@ public sealed class BrailleInputModeController
 
     private void Publish(string text, SpeechEventKind kind)
     {
-        speechCoordinator.Publish(new SpeechEvent(text, kind, interrupt: true));
+        speechCoordinator.Publish(new SpeechEvent(text, kind, Interrupt: true));
     }
 
     private void CancelDeferredInputState()
