@@ -410,7 +410,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     {
         // Passing a null table leaves the table choice to the controller for UEB at the given
         // grade.
-        controller.SetTranslationProfile(BrailleCode.UEB, grade, table: null);
+        controller.SetTranslationProfile(BrailleCode.UEB, grade, tableName: null);
         UpdateGradeItems();
     }
 

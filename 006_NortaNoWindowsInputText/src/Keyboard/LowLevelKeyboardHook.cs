@@ -16,9 +16,10 @@ public sealed record KeyboardInputEvent(
 
 /// <summary>
 /// A WH_KEYBOARD_LL hook on the thread that starts it. F D S J K L are dots 1 to 6, A is Dot7, ;
-/// is Dot8 and Space is Dot9. Ctrl+Alt+N raises LaunchHotkeyPressed; every other key is offered to
-/// ShouldSuppress, and a true answer swallows it. Injected keys, such as the program's own typing,
-/// pass untouched.
+/// is Dot8 and Space is Dot9. Ctrl+Alt+N raises LaunchHotkeyPressed, posted to the synchronization
+/// context that started the hook so its handler does not hold up the keyboard; every other key is
+/// offered to ShouldSuppress, and a true answer swallows it. Injected keys, such as the program's own
+/// typing, pass untouched.
 /// </summary>
 public sealed class LowLevelKeyboardHook : IDisposable
 {
@@ -47,6 +48,7 @@ public sealed class LowLevelKeyboardHook : IDisposable
     // Held in a field so the delegate handed to Windows is not collected while the hook lives.
     private readonly HookProcedure hookProcedure;
     private IntPtr hookHandle;
+    private SynchronizationContext? startContext;
 
     public LowLevelKeyboardHook()
     {
@@ -67,6 +69,7 @@ public sealed class LowLevelKeyboardHook : IDisposable
             return;
         }
 
+        startContext = SynchronizationContext.Current;
         hookHandle = SetWindowsHookEx(WhKeyboardLl, hookProcedure, IntPtr.Zero, 0);
         if (hookHandle == IntPtr.Zero)
         {
@@ -109,7 +112,7 @@ public sealed class LowLevelKeyboardHook : IDisposable
         {
             if (!isRepeat)
             {
-                LaunchHotkeyPressed?.Invoke(this, EventArgs.Empty);
+                RaiseLaunchHotkeyPressed();
             }
 
             return true;
@@ -123,6 +126,17 @@ public sealed class LowLevelKeyboardHook : IDisposable
             isRepeat,
             DateTimeOffset.UtcNow.AddMilliseconds(unchecked((int)time - Environment.TickCount)));
         return ShouldSuppress?.Invoke(input, isKeyDown) == true;
+    }
+
+    private void RaiseLaunchHotkeyPressed()
+    {
+        if (startContext is null)
+        {
+            LaunchHotkeyPressed?.Invoke(this, EventArgs.Empty);
+            return;
+        }
+
+        startContext.Post(_ => LaunchHotkeyPressed?.Invoke(this, EventArgs.Empty), null);
     }
 
     private delegate IntPtr HookProcedure(int code, IntPtr message, ref KeyboardHookData data);
