@@ -43,8 +43,14 @@ public sealed class FileNvdaInputModeStatePublisher(IDiagnosticLog? log = null) 
             // Written beside the target and then moved over it, so the add-on never reads half a file.
             var temporaryPath = FilePath + ".tmp";
             File.WriteAllText(temporaryPath, JsonSerializer.Serialize(state, JsonOptions));
-            File.Copy(temporaryPath, FilePath, overwrite: true);
-            File.Delete(temporaryPath);
+            if (File.Exists(FilePath))
+            {
+                File.Replace(temporaryPath, FilePath, null);
+            }
+            else
+            {
+                File.Move(temporaryPath, FilePath);
+            }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
