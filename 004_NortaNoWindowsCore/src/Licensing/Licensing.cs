@@ -174,7 +174,7 @@ public sealed class WindowsDeviceIdentityProvider : IDeviceIdentityProvider
         var values = new[]
         {
             ReadMachineGuid(),
-            System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName,
+            ReadUserSid() ?? Environment.UserName,
             "NortaNoWindows"
         };
         // Blank parts are dropped before joining, so a missing part shifts the hashed input rather
@@ -183,6 +183,21 @@ public sealed class WindowsDeviceIdentityProvider : IDeviceIdentityProvider
         // Returns 64 lowercase hex characters; the raw machine GUID and user SID never leave this
         // method.
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(joined))).ToLowerInvariant();
+    }
+
+    /// <summary>
+    /// Null where the platform cannot give the user's SID, so the user name stands in for it.
+    /// </summary>
+    private static string? ReadUserSid()
+    {
+        try
+        {
+            return System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value;
+        }
+        catch (NotImplementedException)
+        {
+            return null;
+        }
     }
 
     private static string ReadMachineGuid()
