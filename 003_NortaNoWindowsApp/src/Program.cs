@@ -92,7 +92,8 @@ internal static class Program
         focusTracker.Start();
         keyboardHook.Start();
         log.Info("Keyboard hook and focus tracker started.");
-        Application.Run(new TrayApplicationContext(
+        // Disposed when Main ends, after the message loop, so the tray tears down what it owns.
+        using TrayApplicationContext trayApplicationContext = new(
             controller,
             keyboardHook,
             focusTracker,
@@ -104,7 +105,8 @@ internal static class Program
             new SecurePairingCodeGenerator(),
             nvdaAddonInstaller,
             appPaths,
-            log));
+            log);
+        Application.Run(trayApplicationContext);
         // Reached only after the message loop ends; the mutex was created owned, so this thread
         // releases it before the using block disposes it.
         singleInstanceMutex.ReleaseMutex();
