@@ -1,11 +1,12 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using NortaNo.Windows.Accessibility.Nvda;
 
 namespace NortaNo.Windows.Tests;
 
 /// <summary>
-/// The NVDA stand-in (see stubs/nvda) copied beside the tests: registered for one test, stopped
-/// and unregistered after it.
+/// The NVDA stand-in (see stubs/nvda) copied beside the tests: registered for one test with no
+/// add-ons and no install request on record, stopped and unregistered after it.
 /// </summary>
 public sealed class StandInNvda : IDisposable
 {
@@ -13,6 +14,10 @@ public sealed class StandInNvda : IDisposable
     {
         Stop();
         Register(registered);
+        var addons = NvdaAddonPaths.ForCurrentUser(Folder).AddonsDirectory;
+        if (Directory.Exists(addons))
+            Directory.Delete(addons, recursive: true);
+        File.Delete(NvdaAddonRequestLedger.DefaultFilePath);
     }
 
     public static string Folder => Path.Combine(AppContext.BaseDirectory, "nvda");

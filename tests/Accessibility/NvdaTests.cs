@@ -23,7 +23,6 @@ public sealed class NvdaTests : IDisposable
     {
         var appDirectory = Path.Combine(desktop.Folder, "app");
         Directory.CreateDirectory(appDirectory);
-        File.Delete(NvdaAddonRequestLedger.DefaultFilePath);
         var installer = NvdaAddonInstaller.CreateDefault(appDirectory);
         Assert.Equal(NvdaAddonState.BundleMissing, installer.EnsureInstalled().Assessment.State);
 

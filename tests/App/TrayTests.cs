@@ -29,16 +29,13 @@ public sealed class TrayTests : IDisposable
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         IAppPaths appPaths = new AppPaths();
+        File.Delete(appPaths.LogPath);
         IDiagnosticLog log = new FileDiagnosticLog(appPaths.LogPath);
         var appDirectory = Path.Combine(desktop.Folder, "app");
         Directory.CreateDirectory(appDirectory);
         using (var bundle = ZipFile.Open(Path.Combine(appDirectory, NvdaAddonPaths.BundleFileName), ZipArchiveMode.Create))
         using (var manifest = new StreamWriter(bundle.CreateEntry("manifest.ini").Open()))
             manifest.Write("name = nortanoWindows\nversion = 2.0.0\n");
-        File.Delete(NvdaAddonRequestLedger.DefaultFilePath);
-        var addons = NvdaAddonPaths.ForCurrentUser(appDirectory).AddonsDirectory;
-        if (Directory.Exists(addons))
-            Directory.Delete(addons, recursive: true);
 
         var deviceIdentityProvider = new WindowsDeviceIdentityProvider();
         var licenseAuthority = new DevelopmentLicenseAuthority(appPaths.DevelopmentLicenseKeyPath, new DpapiLicenseSecretProtector());
@@ -65,6 +62,8 @@ public sealed class TrayTests : IDisposable
             NvdaAddonInstaller.CreateDefault(appDirectory, log),
             appPaths,
             log);
+        // The startup add-on check runs in the background; it ends before the test goes on.
+        Pump(() => File.ReadAllText(appPaths.LogPath).Contains("NVDA add-on check (startup)"));
         notifyIcon = (NotifyIcon)typeof(TrayApplicationContext).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
     }
 
