@@ -203,7 +203,14 @@ namespace System.Windows.Automation
                 Process.Start("cp", $"/bin/sleep \"{path}\"").WaitForExit();
             }
 
-            return Process.Start(path, "3600").Id;
+            // Its name is read from the system, which shows it only once the process runs.
+            using var started = Process.Start(path, "3600");
+            while (Process.GetProcessesByName(name).Length == 0)
+            {
+                Thread.Sleep(10);
+            }
+
+            return started.Id;
         }
     }
 }
