@@ -9,8 +9,8 @@ namespace NortaNo.Windows.Core.Translation;
 /// </summary>
 public sealed class LibLouisBrailleTranslator : IBrailleTranslator
 {
-    private static readonly Encoding WideCharEncoding = lou_charSize() == 4 ? new UTF32Encoding(false, false) : new UnicodeEncoding(false, false);
     private static readonly int WideCharSize = lou_charSize();
+    private static readonly Encoding WideCharEncoding = WideCharSize == 4 ? new UTF32Encoding(false, false) : new UnicodeEncoding(false, false);
 
     public TranslationResult Translate(TranslationRequest request)
     {
