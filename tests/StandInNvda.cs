@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using NortaNo.Windows.Accessibility.Nvda;
 
 namespace NortaNo.Windows.Tests;
@@ -51,8 +52,14 @@ public sealed class StandInNvda : IDisposable
         {
             process.Kill();
             process.WaitForExit();
+            // A child of this process whose Process object was disposed is not reaped by Mono, and
+            // its zombie would still be found by the name nvda.
+            waitpid(process.Id, IntPtr.Zero, 0);
         }
     }
+
+    [DllImport("libc")]
+    private static extern int waitpid(int processId, IntPtr status, int options);
 
     private static void Register(bool registered)
     {
