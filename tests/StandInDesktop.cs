@@ -59,6 +59,14 @@ public sealed class StandInDesktop : IDisposable
         }
     }
 
+    /// <summary>Runs this thread's Windows Forms messages, as the program's UI thread does, until the condition holds.</summary>
+    public static void Pump(Func<bool> condition, int milliseconds = 10000) =>
+        WaitUntil(() =>
+        {
+            System.Windows.Forms.Application.DoEvents();
+            return condition();
+        }, milliseconds);
+
     public void Dispose()
     {
         Directory.Delete(Folder, recursive: true);

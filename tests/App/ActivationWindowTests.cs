@@ -39,12 +39,12 @@ public sealed class ActivationWindowTests : IDisposable
     {
         using var window = Window(server.Address);
         var pairing = window.PairAsync();
-        Pump(() => Texts(window)[1].StartsWith("Pairing code: ", StringComparison.Ordinal));
+        StandInDesktop.Pump(() => Texts(window)[1].StartsWith("Pairing code: ", StringComparison.Ordinal));
         Assert.Matches(@"^Pairing code: \d{3}-\d{3}$", Texts(window)[1]);
         Assert.StartsWith($"Approve this device at {server.Address}pair/", Texts(window)[2]);
         Assert.Contains("BEGIN PUBLIC KEY", trustStore.Load()!.PublicKeyPem);
 
-        Pump(() => pairing.IsCompleted, 20000);
+        StandInDesktop.Pump(() => pairing.IsCompleted, 20000);
         Assert.Equal("The pairing code expired without approval.", Texts(window)[0]);
         Assert.Equal(NortaNoLicenseState.Unlicensed, licenseManager.GetStatus().State);
     }
@@ -54,13 +54,13 @@ public sealed class ActivationWindowTests : IDisposable
     {
         using var window = Window(server.Address);
         var noLicence = window.RefreshLicenseAsync();
-        Pump(() => noLicence.IsCompleted);
+        StandInDesktop.Pump(() => noLicence.IsCompleted);
         Assert.Equal("There is no saved licence to refresh.", Texts(window)[0]);
 
         var now = DateTimeOffset.UtcNow;
         licenseStore.Save(authority.Sign(new NortaNoLicense(1, "licence-1", "subject", NortaNoLicensePlan.PersonalAnnual, "device", now, now.AddDays(1), [])));
         var refresh = window.RefreshLicenseAsync();
-        Pump(() => refresh.IsCompleted);
+        StandInDesktop.Pump(() => refresh.IsCompleted);
         Assert.StartsWith("The NortaNo server refused the request:", Texts(window)[0]);
         Assert.Contains("403", Texts(window)[0]);
     }
@@ -74,7 +74,7 @@ public sealed class ActivationWindowTests : IDisposable
         using var window = Window(closedAddress);
 
         var pairing = window.PairAsync();
-        Pump(() => pairing.IsCompleted);
+        StandInDesktop.Pump(() => pairing.IsCompleted);
         Assert.StartsWith("The NortaNo server cannot be reached:", Texts(window)[0]);
     }
 
@@ -90,11 +90,4 @@ public sealed class ActivationWindowTests : IDisposable
     private static string[] Texts(Control window) =>
         window.Controls[0].Controls.OfType<Label>().Select(label => label.Text).ToArray();
 
-    /// <summary>Runs the window's message loop, as the program's UI thread does, until the condition holds.</summary>
-    private static void Pump(Func<bool> condition, int milliseconds = 5000) =>
-        StandInDesktop.WaitUntil(() =>
-        {
-            Application.DoEvents();
-            return condition();
-        }, milliseconds);
 }

@@ -63,7 +63,7 @@ public sealed class TrayTests : IDisposable
             appPaths,
             log);
         // The startup add-on check runs in the background; it ends before the test goes on.
-        Pump(() => File.ReadAllText(appPaths.LogPath).Contains("NVDA add-on check (startup)"));
+        StandInDesktop.Pump(() => File.ReadAllText(appPaths.LogPath).Contains("NVDA add-on check (startup)"));
         notifyIcon = (NotifyIcon)typeof(TrayApplicationContext).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
     }
 
@@ -85,25 +85,25 @@ public sealed class TrayTests : IDisposable
         Assert.True(controller.IsEnabled);
         Assert.NotNull(Item("Disable Braille input"));
         desktop.Chord(0x46);
-        Pump(() => desktop.Text == "a" && desktop.Speech.Contains("a"));
+        StandInDesktop.Pump(() => desktop.Text == "a" && desktop.Speech.Contains("a"));
 
         Item("Disable Braille input").PerformClick();
         desktop.Chord(0x4A);
-        Pump(() => desktop.Text == "aj");
+        StandInDesktop.Pump(() => desktop.Text == "aj");
     }
 
     [Fact]
     public void TheLaunchHotkeyOpensTheWindowOrTurnsInputOff()
     {
         desktop.Keys(LaunchHotkey);
-        Pump(() => desktop.Speech.Contains("Welcome to NortaNo Windows. Press Enter to enable Braille input."));
+        StandInDesktop.Pump(() => desktop.Speech.Contains("Welcome to NortaNo Windows. Press Enter to enable Braille input."));
         var mainWindow = Application.OpenForms.OfType<MainWindow>().Single();
         Assert.True(mainWindow.Visible);
         mainWindow.AcceptButton!.PerformClick();
         Assert.True(controller.IsEnabled);
 
         desktop.Keys(LaunchHotkey);
-        Pump(() => desktop.Speech.Contains("Braille input off."));
+        StandInDesktop.Pump(() => desktop.Speech.Contains("Braille input off."));
         Assert.False(controller.IsEnabled);
         Assert.NotNull(Item("Enable Braille input"));
         Assert.Contains("Braille input is off.", Labels(mainWindow));
@@ -125,11 +125,11 @@ public sealed class TrayTests : IDisposable
         Assert.Contains("UEB grade 1 selected", desktop.Speech);
 
         // The startup check has asked for the add-on already; undone, the tray item asks again.
-        Pump(() => File.Exists(NvdaAddonRequestLedger.DefaultFilePath));
+        StandInDesktop.Pump(() => File.Exists(NvdaAddonRequestLedger.DefaultFilePath));
         File.Delete(NvdaAddonRequestLedger.DefaultFilePath);
         Directory.Delete(Path.Combine(NvdaAddonPaths.ForCurrentUser(desktop.Folder).AddonsDirectory, "nortanoWindows.pendingInstall"), recursive: true);
         Item("Install NVDA add-on").PerformClick();
-        Pump(() => desktop.Speech.Contains("NVDA is asking you to approve the NortaNo Windows add-on. Approve it, then restart NVDA when it offers."));
+        StandInDesktop.Pump(() => desktop.Speech.Contains("NVDA is asking you to approve the NortaNo Windows add-on. Approve it, then restart NVDA when it offers."));
         Assert.True(StandInNvda.IsRunning);
 
         SynchronizationContext.Current!.Post(_ => Application.OpenForms.OfType<ActivationWindow>().Single().Close(), null);
@@ -145,7 +145,8 @@ public sealed class TrayTests : IDisposable
         nextHook.Start();
     }
 
-    private static object CallProgram(string name, params object[] arguments) =>
+    /// <summary>Calls one of Program's own helpers, which join the program's parts.</summary>
+    internal static object CallProgram(string name, params object[] arguments) =>
         typeof(MainWindow).Assembly.GetType("NortaNo.Windows.App.Program")!
             .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, arguments)!;
@@ -156,11 +157,4 @@ public sealed class TrayTests : IDisposable
     private static string[] Labels(Control window) =>
         window.Controls[0].Controls.OfType<Label>().Select(label => label.Text).ToArray();
 
-    /// <summary>Runs the message queue, as the program's message loop does, until the condition holds.</summary>
-    private static void Pump(Func<bool> condition) =>
-        StandInDesktop.WaitUntil(() =>
-        {
-            Application.DoEvents();
-            return condition();
-        }, 10000);
 }

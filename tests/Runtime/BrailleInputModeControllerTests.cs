@@ -1,26 +1,19 @@
 using System.Diagnostics;
 using System.Text.Json;
 using NortaNo.Windows.Accessibility.Nvda;
-using NortaNo.Windows.Accessibility.Speech;
-using NortaNo.Windows.Adapters.Browsers;
-using NortaNo.Windows.Adapters.Generic;
-using NortaNo.Windows.Adapters.Resolution;
-using NortaNo.Windows.Adapters.WhatsApp;
-using NortaNo.Windows.Core;
-using NortaNo.Windows.Core.Chords;
 using NortaNo.Windows.Core.Translation;
+using NortaNo.Windows.Diagnostics;
 using NortaNo.Windows.Input.Focus;
 using NortaNo.Windows.Input.Keyboard;
-using NortaNo.Windows.Input.Security;
-using NortaNo.Windows.Input.Text;
-using NortaNo.Windows.Runtime.Input;
 using NortaNo.Windows.Runtime.Modes;
+using NortaNo.Windows.Tests.App;
 using Xunit;
 
 namespace NortaNo.Windows.Tests.Runtime;
 
 /// <summary>
-/// The controller joined as Program joins it, with keys from the stand-in desktop's keyboard.
+/// The controller as Program.CreateController joins it, with keys from the stand-in desktop's
+/// keyboard and its work run on this thread's Windows Forms messages.
 /// </summary>
 public sealed class BrailleInputModeControllerTests : IDisposable
 {
@@ -34,26 +27,11 @@ public sealed class BrailleInputModeControllerTests : IDisposable
 
     public BrailleInputModeControllerTests()
     {
-        var textInjector = new SendInputTextInjector();
-        var textContextReader = new FallbackTextContextReader(new UiAutomationTextContextReader(), new KeyboardClipboardTextContextReader());
-        var textNavigator = new SendKeysTextNavigator();
-        var nvdaBridge = new NvdaBridge();
-        controller = new BrailleInputModeController(
-            new BrailleInputEngine(new BrailleChordStateMachine(), new LibLouisBrailleTranslator()),
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        controller = (BrailleInputModeController)TrayTests.CallProgram(
+            "CreateController",
             focusTracker,
-            new SecureFieldDetector(),
-            new ApplicationAdapterResolver(
-            [
-                new BrowserEditAdapter(textInjector, textNavigator, null, textContextReader),
-                new WhatsAppAdapter(textInjector, textNavigator, null, textContextReader),
-                new GenericEditAdapter(textInjector, textContextReader, textNavigator)
-            ]),
-            new SpeechCoordinator(nvdaBridge, new SapiWindowsSpeechSink(), SpeechCoordinatorOptions.Default),
-            textContextReader,
-            new ImmediateInputActionDispatcher(),
-            new FileNvdaInputModeStatePublisher(),
-            new FileNvdaBridgeHeartbeatReader(),
-            () => nvdaBridge.IsNvdaRunning);
+            new FileDiagnosticLog(Path.Combine(desktop.Folder, "nortano.log")));
         keyboardHook.ShouldSuppress = (input, isKeyDown) => isKeyDown ? controller.HandleKeyDown(input) : controller.HandleKeyUp(input);
         focusTracker.Start();
         keyboardHook.Start();
@@ -88,8 +66,9 @@ public sealed class BrailleInputModeControllerTests : IDisposable
         controller.Enable();
         desktop.Chord(F);
         desktop.Chord(F, D);
+        WaitForText("ab");
         desktop.Keys($"down {A}");
-        Thread.Sleep(100);
+        PumpFor(100);
         Assert.Equal("ab", desktop.Text);
         desktop.Keys($"up {A}");
         WaitForText("a");
@@ -116,11 +95,11 @@ public sealed class BrailleInputModeControllerTests : IDisposable
         desktop.Chord(A, D);
         WaitForSpeech("two");
         desktop.Chord(A, S);
-        Thread.Sleep(100);
+        PumpFor(100);
         Assert.DoesNotContain("one two six", desktop.Speech);
         WaitForSpeech("one two six");
         desktop.Keys($"down {A}", $"down {S}", $"down {D}", $"up {D}", $"up {S}", $"up {A}");
-        StandInDesktop.WaitUntil(() => desktop.Speech.Count(line => line == "two") == 2);
+        StandInDesktop.Pump(() => desktop.Speech.Count(line => line == "two") == 2);
         Assert.DoesNotContain("one two six", desktop.Speech.Skip(2));
 
         desktop.Chord(Left);
@@ -130,7 +109,7 @@ public sealed class BrailleInputModeControllerTests : IDisposable
         desktop.Chord(Up);
         WaitForSpeech("one two");
         desktop.Keys($"down {A}", $"down {Left}", $"up {Left}", $"up {A}");
-        StandInDesktop.WaitUntil(() => desktop.Speech.Count(line => line == "two") == 3);
+        StandInDesktop.Pump(() => desktop.Speech.Count(line => line == "two") == 3);
         Assert.Equal("one two\nsix", desktop.Text);
     }
 
@@ -215,7 +194,13 @@ public sealed class BrailleInputModeControllerTests : IDisposable
     private static void Signal(string signal, int processId) =>
         Process.Start("kill", $"-{signal} {processId}")!.WaitForExit();
 
-    private void WaitForText(string text) => StandInDesktop.WaitUntil(() => desktop.Text == text);
+    private static void PumpFor(int milliseconds)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        StandInDesktop.Pump(() => DateTime.UtcNow >= until);
+    }
 
-    private void WaitForSpeech(string line) => StandInDesktop.WaitUntil(() => desktop.Speech.Contains(line));
+    private void WaitForText(string text) => StandInDesktop.Pump(() => desktop.Text == text);
+
+    private void WaitForSpeech(string line) => StandInDesktop.Pump(() => desktop.Speech.Contains(line));
 }
