@@ -46,17 +46,29 @@ public sealed class StandInNvda : IDisposable
         Register(false);
     }
 
-    private static void Stop()
-    {
-        foreach (var process in Process.GetProcessesByName("nvda"))
+    /// <summary>Kills every NVDA stand-in until none is left, the subshells it was forking among them.</summary>
+    private static void Stop() =>
+        StandInDesktop.WaitUntil(() =>
         {
-            process.Kill();
-            process.WaitForExit();
-            // A child of this process whose Process object was disposed is not reaped by Mono, and
-            // its zombie would still be found by the name nvda.
-            waitpid(process.Id, IntPtr.Zero, 0);
-        }
-    }
+            foreach (var process in Process.GetProcessesByName("nvda"))
+            {
+                try
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
+                catch (InvalidOperationException)
+                {
+                    // It ended by itself between the listing and the kill.
+                }
+
+                // A child of this process whose Process object was disposed is not reaped by Mono,
+                // and its zombie would still be found by the name nvda.
+                waitpid(process.Id, IntPtr.Zero, 0);
+            }
+
+            return !IsRunning;
+        });
 
     [DllImport("libc")]
     private static extern int waitpid(int processId, IntPtr status, int options);
