@@ -24,7 +24,7 @@ internal sealed class ActivationWindow : Form
     private readonly Label codeLabel = new() { AutoSize = true };
     private readonly Label addressLabel = new() { AutoSize = true, MaximumSize = new Size(420, 0) };
     private readonly Button pairButton = new() { AutoSize = true, Text = "Pair with NortaNo" };
-    private readonly Button refreshButton = new() { AutoSize = true, Text = "Refresh licence" };
+    private readonly Button refreshButton = new() { AutoSize = true, Text = "Refresh license" };
     private readonly Button approveLocallyButton = new() { AutoSize = true, Text = "Approve", Enabled = false };
     private string? localPairingCode;
 
@@ -85,7 +85,7 @@ internal sealed class ActivationWindow : Form
                 if (poll.Status == PairingStatus.Approved)
                 {
                     statusLabel.Text = poll.License is null
-                        ? "NortaNo approved this device but sent no licence."
+                        ? "NortaNo approved this device but sent no license."
                         : licenseManager.Install(poll.License).Message;
                     return;
                 }
@@ -117,7 +117,7 @@ internal sealed class ActivationWindow : Form
         var savedLicense = licenseManager.GetSavedLicense();
         if (savedLicense is null)
         {
-            statusLabel.Text = "There is no saved licence to refresh.";
+            statusLabel.Text = "There is no saved license to refresh.";
             return;
         }
 
@@ -126,7 +126,7 @@ internal sealed class ActivationWindow : Form
         {
             var refreshed = await activationClient.RefreshLicenseAsync(savedLicense, closing.Token);
             statusLabel.Text = refreshed is null
-                ? "NortaNo issued no new licence."
+                ? "NortaNo issued no new license."
                 : licenseManager.Install(refreshed).Message;
         }
         catch (OperationCanceledException) when (closing.IsCancellationRequested)

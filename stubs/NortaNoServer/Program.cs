@@ -38,7 +38,7 @@ while (true)
         ("POST", "api/blw/pairing-sessions") => CreateSession(JsonDocument.Parse(body).RootElement.GetProperty("deviceId").GetString()),
         ("GET", _) when path.StartsWith("api/blw/pairing-sessions/", StringComparison.Ordinal) =>
             Poll(Uri.UnescapeDataString(path.Substring("api/blw/pairing-sessions/".Length)), request.QueryString["deviceId"]),
-        ("POST", "api/blw/licenses/refresh") => (403, new { message = "This licence server refuses every refresh." }),
+        ("POST", "api/blw/licenses/refresh") => (403, new { message = "This license server refuses every refresh." }),
         _ => (404, new { message = "Not found." })
     };
     var bytes = JsonSerializer.SerializeToUtf8Bytes(answer.Body, json);

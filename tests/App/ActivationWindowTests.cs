@@ -55,7 +55,7 @@ public sealed class ActivationWindowTests : IDisposable
         using var window = Window(server.Address);
         var noLicence = window.RefreshLicenseAsync();
         StandInDesktop.Pump(() => noLicence.IsCompleted);
-        Assert.Equal("There is no saved licence to refresh.", Texts(window)[0]);
+        Assert.Equal("There is no saved license to refresh.", Texts(window)[0]);
 
         var now = DateTimeOffset.UtcNow;
         licenseStore.Save(authority.Sign(new NortaNoLicense(1, "licence-1", "subject", NortaNoLicensePlan.PersonalAnnual, "device", now, now.AddDays(1), [])));

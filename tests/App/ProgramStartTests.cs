@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using NortaNo.Windows.App;
 using Xunit;
 
@@ -38,5 +39,46 @@ public sealed class ProgramStartTests : IDisposable
         {
             program.Kill();
         }
+    }
+
+    [Fact]
+    public void ASecondStartSaysItIsAlreadyRunningAndLeavesTheLog()
+    {
+        var logPath = new AppPaths().LogPath;
+        File.Delete(logPath);
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var firstStart = new Thread(() =>
+        {
+            using var mutex = new Mutex(true, "Local\\NortaNoWindows.SingleInstance", out _);
+            held.Set();
+            release.Wait();
+            mutex.ReleaseMutex();
+        });
+        firstStart.Start();
+        held.Wait();
+        string? shown = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form.GetType().Name == "MessageBoxForm").ToList())
+            {
+                shown = (string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+                form.Close();
+            }
+        };
+        timer.Start();
+        try
+        {
+            TrayTests.CallProgram("Main");
+        }
+        finally
+        {
+            release.Set();
+            firstStart.Join();
+        }
+
+        Assert.Equal("NortaNo Windows is already running.", shown);
+        Assert.DoesNotContain("NortaNo Windows starting.", File.Exists(logPath) ? File.ReadAllText(logPath) : string.Empty);
     }
 }

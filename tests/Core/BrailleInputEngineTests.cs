@@ -36,7 +36,7 @@ public sealed class BrailleInputEngineTests
     [Fact]
     public void Grade2ShowsLettersThenCommitsTheContractionOnSpace()
     {
-        engine.SetTranslationProfile(BrailleCode.QUERTY, BrailleGrade.Grade2);
+        engine.SetTranslationProfile(BrailleCode.Ueb, BrailleGrade.Grade2);
 
         // "⠃" alone is the word sign for "but".
         var wordSign = Chord(BrailleKey.Dot1, BrailleKey.Dot2);

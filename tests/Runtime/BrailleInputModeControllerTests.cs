@@ -17,7 +17,7 @@ namespace NortaNo.Windows.Tests.Runtime;
 /// </summary>
 public sealed class BrailleInputModeControllerTests : IDisposable
 {
-    private const int F = 0x46, D = 0x44, S = 0x53, J = 0x4A, L = 0x4C, A = 0x41, Semicolon = 0xBA, Space = 0x20;
+    private const int F = 0x46, D = 0x44, S = 0x53, J = 0x4A, K = 0x4B, L = 0x4C, A = 0x41, Semicolon = 0xBA, Space = 0x20;
     private const int Left = 0x25, Up = 0x26, Right = 0x27, Control = 0x11;
     private readonly StandInDesktop desktop = new();
     private readonly StandInNvda nvda = new();
@@ -84,6 +84,11 @@ public sealed class BrailleInputModeControllerTests : IDisposable
         desktop.Chord(Space);
         WaitForText("ab\nc ");
         WaitForSpeech("c");
+        desktop.Chord(F, J, K);
+        desktop.Chord(Semicolon);
+        WaitForText("ab\nc d\n");
+        StandInDesktop.Pump(() => desktop.Speech.Count(line => line == "enter") == 2);
+        Assert.Equal(["d", "enter"], desktop.Speech.Skip(desktop.Speech.Length - 2));
     }
 
     [Fact]
@@ -151,14 +156,19 @@ public sealed class BrailleInputModeControllerTests : IDisposable
         controller.SetTranslationProfile(BrailleCode.UEB, BrailleGrade.Grade1);
         Assert.Equal(["UEB grade 1 selected"], desktop.Speech);
         Assert.Equal((BrailleCode.Ueb, BrailleGrade.Grade1), (controller.Code, controller.Grade));
-
-        controller.SetTranslationProfile(BrailleCode.QUERTY, BrailleGrade.Grade2);
         controller.Enable();
+        desktop.Chord(L);
+        desktop.Chord(F);
+        desktop.Chord(K);
+        desktop.Chord(F, D, L);
+        WaitForText("A(");
+
+        controller.SetTranslationProfile(BrailleCode.UEB, BrailleGrade.Grade2);
         desktop.Chord(F);
         desktop.Chord(F, D);
-        WaitForText("ab");
+        WaitForText("A(ab");
         desktop.Chord(Space);
-        WaitForText("about ");
+        WaitForText("A(about ");
         WaitForSpeech("about");
     }
 

@@ -9,7 +9,7 @@ public enum BrailleCode
 {
     Ueb,
     Seb,
-    QUERTY,
+    QUERTY = Ueb,
     UEB = Ueb
 }
 

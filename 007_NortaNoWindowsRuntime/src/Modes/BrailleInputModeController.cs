@@ -1370,7 +1370,7 @@ public sealed class BrailleInputModeController
     }
 
     /// <summary>
-    /// Backspace trims one character; caret moves, newline and scratch clear the word because the
+    /// Backspace trims one character; caret moves, space, newline and scratch clear the word because the
     /// caret may no longer follow it.
     /// </summary>
     private void TrackCommand(BrailleCommand command)
@@ -1380,6 +1380,7 @@ public sealed class BrailleInputModeController
             case BrailleCommand.DeleteBackward when currentTypedWord.Length > 0:
                 currentTypedWord = currentTypedWord[..^1];
                 break;
+            case BrailleCommand.Space:
             case BrailleCommand.InsertNewline:
             case BrailleCommand.ScratchLast:
             case BrailleCommand.MoveCaretLeft:
