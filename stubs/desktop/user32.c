@@ -14,6 +14,7 @@
 #include <string.h>
 #include <errno.h>
 #include <unistd.h>
+#include "desktop.h"
 
 typedef intptr_t (*hook_procedure)(int code, uintptr_t message, void *data);
 
@@ -32,12 +33,6 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static hook_procedure hook;
 static int hook_generation;
 static int shift_down, control_down, alt_down;
-
-static void desktop_path(char *path, size_t size, const char *name)
-{
-    const char *desktop = getenv("NORTANO_DESKTOP");
-    snprintf(path, size, "%s/%s", desktop ? desktop : ".", name);
-}
 
 /* The field as UTF-16 units, so the caret counts as the program counts. */
 static size_t read_field(uint16_t *units, size_t capacity, long *caret)
@@ -82,15 +77,7 @@ static void write_field(const uint16_t *units, size_t count, long caret)
     desktop_path(path, sizeof path, "text");
     FILE *file = fopen(path, "wb");
     if (!file) return;
-    for (size_t i = 0; i < count; i++) {
-        uint32_t point = units[i];
-        if (point >= 0xD800 && point < 0xDC00 && i + 1 < count)
-            point = 0x10000 + ((point - 0xD800) << 10) + (units[++i] - 0xDC00);
-        if (point < 0x80) fputc(point, file);
-        else if (point < 0x800) { fputc(0xC0 | (point >> 6), file); fputc(0x80 | (point & 0x3F), file); }
-        else if (point < 0x10000) { fputc(0xE0 | (point >> 12), file); fputc(0x80 | ((point >> 6) & 0x3F), file); fputc(0x80 | (point & 0x3F), file); }
-        else { fputc(0xF0 | (point >> 18), file); fputc(0x80 | ((point >> 12) & 0x3F), file); fputc(0x80 | ((point >> 6) & 0x3F), file); fputc(0x80 | (point & 0x3F), file); }
-    }
+    write_utf8(file, units, count);
     fclose(file);
     desktop_path(path, sizeof path, "caret");
     file = fopen(path, "w");

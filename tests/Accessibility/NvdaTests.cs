@@ -3,6 +3,7 @@ using System.Text.Json;
 using NortaNo.Windows.Accessibility.Nvda;
 using NortaNo.Windows.Accessibility.Speech;
 using NortaNo.Windows.Core.Speech;
+using NortaNo.Windows.Diagnostics;
 using Xunit;
 
 namespace NortaNo.Windows.Tests.Accessibility;
@@ -86,9 +87,7 @@ public sealed class NvdaTests : IDisposable
 
         nvda.Start();
         StandInDesktop.WaitUntil(() => reader.Read() is not null);
-        var heartbeat = reader.Read()!;
-        Assert.True(heartbeat.Suppressing);
-        Assert.InRange(DateTimeOffset.UtcNow - heartbeat.TimestampUtc, TimeSpan.Zero, TimeSpan.FromSeconds(3));
+        Assert.InRange(DateTimeOffset.UtcNow - reader.Read()!.TimestampUtc, TimeSpan.Zero, TimeSpan.FromSeconds(3));
 
         nvda.Dispose();
         File.WriteAllText(FileNvdaBridgeHeartbeatReader.FilePath, "{ not json");
@@ -96,17 +95,20 @@ public sealed class NvdaTests : IDisposable
     }
 
     [Fact]
-    public void SpeechFallsBackToWindowsSpeechWhenNvdaCannotSpeak()
+    public void SpeechGoesThroughNvdaWhileItRunsAndElseThroughWindowsSpeech()
     {
-        var bridge = new NvdaBridge();
-        var coordinator = new SpeechCoordinator(bridge, new SapiWindowsSpeechSink(), SpeechCoordinatorOptions.Default);
-        coordinator.Publish(new SpeechEvent("hello", SpeechEventKind.Word));
-
+        var logPath = Path.Combine(desktop.Folder, "nortano.log");
+        var log = new FileDiagnosticLog(logPath);
         nvda.Start();
-        Assert.True(bridge.IsNvdaRunning);
-        Assert.False(bridge.Speak("unheard"));
-        coordinator.Publish(new SpeechEvent("world", SpeechEventKind.Word));
+        var coordinator = new SpeechCoordinator(new NvdaBridge(log), new SapiWindowsSpeechSink(log), SpeechCoordinatorOptions.Default, log);
+        coordinator.Publish(new SpeechEvent("hello", SpeechEventKind.Word));
+        Assert.Equal(["hello"], desktop.Speech);
+        Assert.Contains($"Loaded NVDA controller client from {Path.Combine(StandInNvda.Folder, "nvdaControllerClient64.dll")}.", File.ReadAllText(logPath));
+        Assert.DoesNotContain("through Windows speech", File.ReadAllText(logPath));
 
+        nvda.Dispose();
+        coordinator.Publish(new SpeechEvent("world", SpeechEventKind.Word));
         Assert.Equal(["hello", "world"], desktop.Speech);
+        Assert.Contains("Speaking Word through Windows speech.", File.ReadAllText(logPath));
     }
 }
