@@ -74,12 +74,15 @@ namespace System.Windows.Automation
     {
         private static readonly List<AutomationFocusChangedEventHandler> Handlers = new();
         private static Thread watcher;
+        private static string lastFocus;
 
         public static void AddAutomationFocusChangedEventHandler(AutomationFocusChangedEventHandler eventHandler)
         {
             lock (Handlers)
             {
                 Handlers.Add(eventHandler);
+                // A focus change made before the handler was added is not raised to it.
+                lastFocus = Desktop.Read("focus");
                 if (watcher is null)
                 {
                     watcher = new Thread(WatchFocus) { IsBackground = true, Name = "Stand-in focus watcher" };
@@ -99,20 +102,19 @@ namespace System.Windows.Automation
         /// <summary>Raises the focus event each time the desktop's focus file changes.</summary>
         private static void WatchFocus()
         {
-            var last = Desktop.Read("focus");
             while (true)
             {
                 Thread.Sleep(20);
-                var current = Desktop.Read("focus");
-                if (current is null || current == last)
-                {
-                    continue;
-                }
-
-                last = current;
                 AutomationFocusChangedEventHandler[] handlers;
                 lock (Handlers)
                 {
+                    var current = Desktop.Read("focus");
+                    if (current is null || current == lastFocus)
+                    {
+                        continue;
+                    }
+
+                    lastFocus = current;
                     handlers = Handlers.ToArray();
                 }
 
