@@ -1370,8 +1370,8 @@ public sealed class BrailleInputModeController
     }
 
     /// <summary>
-    /// Backspace trims one character; caret moves, space, newline and scratch clear the word because the
-    /// caret may no longer follow it.
+    /// Backspace trims one character; caret moves, space, newline and scratch clear the word
+    /// because the caret may no longer follow it.
     /// </summary>
     private void TrackCommand(BrailleCommand command)
     {
