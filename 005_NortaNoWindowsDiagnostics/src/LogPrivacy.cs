@@ -128,6 +128,7 @@ public static class LogPrivacy
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri))
             return "<hidden>";
 
-        return uri.GetLeftPart(UriPartial.Path);
+        // Built from its parts, so user info before the host (a name and password) is left out.
+        return uri.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.UriEscaped);
     }
 }

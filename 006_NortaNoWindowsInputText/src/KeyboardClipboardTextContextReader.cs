@@ -55,27 +55,33 @@ public sealed class KeyboardClipboardTextContextReader(IDiagnosticLog? log = nul
 
     public string? GetCurrentParagraph(FocusedControlInfo focusedControl)
     {
-        return CaptureSelection("^+{UP}" + "^+{DOWN}", "{LEFT}");
+        // Copied in two halves from the caret, each selection collapsing back to the caret.
+        var text = CaptureSelection("^+{UP}", "{RIGHT}") + CaptureSelection("^+{DOWN}", "{LEFT}");
+        return text.Length == 0 ? null : text;
     }
 
     public string? GetDocumentText(FocusedControlInfo focusedControl)
     {
-        return CaptureSelection("^a", "{RIGHT}");
+        var text = CaptureSelection("^+{HOME}", "{RIGHT}") + CaptureSelection("^+{END}", "{LEFT}");
+        return text.Length == 0 ? null : text;
     }
 
     /// <summary>
     /// Order matters: the clipboard is saved before any keys are sent, and cleared before copying
     /// so that stale text is never read as the selection. The restore keys collapse the selection
-    /// to the side the caret started from.
+    /// to the side the caret started from; with nothing selected (at an edge of the document) they
+    /// are not sent, since they would move the caret.
     /// </summary>
     private string? CaptureSelection(string selectKeys, string restoreKeys)
     {
         WinFormsDataObject? previousClipboard = null;
+        var selectionSent = false;
 
         try
         {
-            previousClipboard = WinFormsClipboard.GetDataObject();
+            previousClipboard = SaveClipboard();
             WinFormsSendKeys.SendWait(selectKeys);
+            selectionSent = true;
             // Short pauses give the target application time to apply the selection and fill the
             // clipboard before the next step.
             Thread.Sleep(25);
@@ -84,13 +90,24 @@ public sealed class KeyboardClipboardTextContextReader(IDiagnosticLog? log = nul
             Thread.Sleep(25);
 
             var text = WinFormsClipboard.ContainsText() ? WinFormsClipboard.GetText() : null;
-            WinFormsSendKeys.SendWait(restoreKeys);
+            if (!string.IsNullOrEmpty(text))
+            {
+                WinFormsSendKeys.SendWait(restoreKeys);
+            }
+
             RestoreClipboard(previousClipboard);
             return string.IsNullOrEmpty(text) ? null : text;
         }
         catch (Exception exception) when (IsRecoverableClipboardError(exception))
         {
             _log?.Error(exception, "Keyboard clipboard text read failed.");
+            // The selection is collapsed even when the clipboard failed, so the next key does not
+            // type over it.
+            if (selectionSent)
+            {
+                WinFormsSendKeys.SendWait(restoreKeys);
+            }
+
             RestoreClipboard(previousClipboard);
             return null;
         }
@@ -102,7 +119,7 @@ public sealed class KeyboardClipboardTextContextReader(IDiagnosticLog? log = nul
 
         try
         {
-            previousClipboard = WinFormsClipboard.GetDataObject();
+            previousClipboard = SaveClipboard();
             WinFormsSendKeys.SendWait("^+{HOME}");
             Thread.Sleep(25);
             WinFormsClipboard.Clear();
@@ -152,7 +169,7 @@ public sealed class KeyboardClipboardTextContextReader(IDiagnosticLog? log = nul
 
         try
         {
-            previousClipboard = WinFormsClipboard.GetDataObject();
+            previousClipboard = SaveClipboard();
             WinFormsSendKeys.SendWait("+{HOME}");
             Thread.Sleep(25);
             WinFormsClipboard.Clear();
@@ -187,6 +204,30 @@ public sealed class KeyboardClipboardTextContextReader(IDiagnosticLog? log = nul
             RestoreClipboard(previousClipboard);
             return null;
         }
+    }
+
+    /// <summary>
+    /// The object that GetDataObject returns reads the live clipboard, which the later clear
+    /// empties, so each of its formats is copied into a data object of our own.
+    /// </summary>
+    private static WinFormsDataObject? SaveClipboard()
+    {
+        var current = WinFormsClipboard.GetDataObject();
+        if (current is null)
+        {
+            return null;
+        }
+
+        var saved = new System.Windows.Forms.DataObject();
+        foreach (var format in current.GetFormats(autoConvert: false))
+        {
+            if (current.GetData(format, autoConvert: false) is { } data)
+            {
+                saved.SetData(format, autoConvert: false, data);
+            }
+        }
+
+        return saved;
     }
 
     /// <summary>

@@ -316,7 +316,8 @@ public sealed class NortaNoTextNavigationEngine
 
         if (direction < 0 && clampedTarget == line.Start && clampedTarget > 0 && snapshot.Text[clampedTarget - 1] == '\n')
         {
-            this.pendingBoundaryPause = new BoundaryPause(command, clampedTarget, "Start of line.");
+            // Armed as "Previous line." so the next press crosses the newline, as after a preview.
+            this.pendingBoundaryPause = new BoundaryPause(command, clampedTarget, "Previous line.");
             return Result(snapshot, clampedTarget, "Start of line.", SpeechEventKind.Text);
         }
 
@@ -425,7 +426,7 @@ public sealed class NortaNoTextNavigationEngine
     }
 
     /// <summary>
-    /// Walks back over blanks then punctuation to the previous word, stopping at a newline. Null
+    /// Walks back over blanks and punctuation to the previous word, stopping at a newline. Null
     /// when the caret is out of range, 0 included.
     /// </summary>
     private static NavigationUnit? ResolvePreviousWordUnit(string text, int caret)
@@ -452,7 +453,8 @@ public sealed class NortaNoTextNavigationEngine
         if (tokenEnd >= 0 && text[tokenEnd] == '\n')
             return new NavigationUnit(tokenEnd, "Previous line.", NavigationUnitKind.LineBoundary);
 
-        while (tokenEnd >= 0 && !IsWordCharacter(text[tokenEnd]) && text[tokenEnd] != '\n' && !char.IsWhiteSpace(text[tokenEnd]))
+        // Blanks are passed too, so punctuation standing alone between blanks (" = ") is crossed.
+        while (tokenEnd >= 0 && !IsWordCharacter(text[tokenEnd]) && text[tokenEnd] != '\n')
             tokenEnd--;
 
         if (tokenEnd < 0)
@@ -461,8 +463,8 @@ public sealed class NortaNoTextNavigationEngine
         if (text[tokenEnd] == '\n')
             return new NavigationUnit(tokenEnd, "Previous line.", NavigationUnitKind.LineBoundary);
 
-        // Reached only in an edge case (for example a lone '\r' left after the blank scan); the
-        // caller then answers "No previous word.".
+        // Now that the walk passes blanks, only a word character is left here; otherwise the
+        // caller would answer "No previous word.".
         if (!IsWordCharacter(text[tokenEnd]))
             return null;
 

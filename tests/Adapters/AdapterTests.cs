@@ -88,5 +88,10 @@ public sealed class AdapterTests : IDisposable
         Assert.Equal("End of line.", Speak(BrailleCommand.MoveCaretRight));
         Assert.Equal("End of document.", Speak(BrailleCommand.MoveCaretRight));
         Assert.Equal("ef", Speak(BrailleCommand.PreviousLine));
+
+        // A sign standing alone between blanks is crossed on the way to the word before it.
+        desktop.SetField("one = two", 5);
+        Assert.Equal("No previous word.", Speak(BrailleCommand.PreviousWord));
+        Assert.Equal("one", Speak(BrailleCommand.PreviousWord));
     }
 }

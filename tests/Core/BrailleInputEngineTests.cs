@@ -28,6 +28,14 @@ public sealed class BrailleInputEngineTests
         Assert.Equal("(", bracket.TextToInsert);
         Assert.Equal("open bracket", bracket.Speech!.Text);
 
+        // Dot 6 twice capitalises the word, and deleting its last letter keeps the word capitalised.
+        Chord(BrailleKey.Dot6);
+        Chord(BrailleKey.Dot6);
+        Assert.Equal("A", Chord(BrailleKey.Dot1).TextToInsert);
+        Assert.Equal("B", Chord(BrailleKey.Dot1, BrailleKey.Dot2).TextToInsert);
+        Assert.Equal(BrailleCommand.DeleteBackward, Tap(BrailleKey.Dot7).Command);
+        Assert.Equal("C", Chord(BrailleKey.Dot1, BrailleKey.Dot4).TextToInsert);
+
         Assert.Equal(BrailleCommand.DeleteBackward, Tap(BrailleKey.Dot7).Command);
         Assert.Equal(BrailleCommand.Space, Tap(BrailleKey.Dot9).Command);
         Assert.Equal(BrailleCommand.InsertNewline, Tap(BrailleKey.Dot8).Command);

@@ -41,6 +41,7 @@ public sealed class DiagnosticsTests : IDisposable
         Assert.Equal("<hidden>", LogPrivacy.Title("Inbox - Alice"));
         Assert.Equal(string.Empty, LogPrivacy.Title(""));
         Assert.Equal("https://example.org/chat/1", LogPrivacy.Url("https://example.org/chat/1?token=secret#top"));
+        Assert.Equal("https://example.org/chat/1", LogPrivacy.Url("https://alice:secret@example.org/chat/1"));
         Assert.Equal("<hidden>", LogPrivacy.Url("not a url"));
         Assert.Equal("not a url", LogPrivacy.Url("not a url", includeContent: true));
     }

@@ -94,7 +94,8 @@ public sealed class GenericEditAdapter : IApplicationAdapter
             }
         }
 
-        this.currentTypedWord = string.Empty;
+        // Only the replaced characters leave the tracked word; its earlier letters stay.
+        this.currentTypedWord = this.currentTypedWord[..Math.Max(0, this.currentTypedWord.Length - previousCharacterCount)];
 
         if (replacementText.Length == 0)
         {
@@ -831,7 +832,8 @@ public sealed class GenericEditAdapter : IApplicationAdapter
             return new NavigationUnit { Target = index, Speech = "Previous line.", Kind = NavigationUnitKind.LineBoundary };
         }
 
-        while (index >= 0 && !IsWordCharacter(text[index]) && text[index] != '\n' && !char.IsWhiteSpace(text[index]))
+        // Blanks are passed too, so punctuation standing alone between blanks (" = ") is crossed.
+        while (index >= 0 && !IsWordCharacter(text[index]) && text[index] != '\n')
         {
             index--;
         }

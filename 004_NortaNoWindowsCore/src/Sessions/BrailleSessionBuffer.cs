@@ -377,15 +377,20 @@ public sealed class BrailleSessionBuffer
     private BrailleInputResult DeletePendingGrade1Cell(bool suppress, string diagnostic)
     {
         DeletePreviousBrailleCell();
+        var previousVisibleText = pendingGrade1VisibleText;
+        // The token loses only its last cell, so a capital indicator before it still applies to
+        // the next cell; an empty token counts as a prefix and shows nothing.
+        pendingGrade1Braille = pendingGrade1Braille[..^1];
+        pendingGrade1VisibleText = UebGrade1PunctuationCatalog.IsPrefix(pendingGrade1Braille)
+            ? string.Empty
+            : translator.Translate(new TranslationRequest(pendingGrade1Braille, code, BrailleGrade.Grade1, tableName ?? "en-ueb-g1.ctb")).Text;
         // When the token showed nothing yet there is nothing for the host to erase, so only speech
         // is produced.
-        if (pendingGrade1VisibleText.Length == 0)
+        if (previousVisibleText.Length == 0)
         {
-            ClearPendingGrade1Token();
             return new BrailleInputResult(null, BrailleCommand.None, new SpeechEvent("deleted", SpeechEventKind.Deletion), suppress, diagnostic);
         }
 
-        ClearPendingGrade1Token();
         return new BrailleInputResult(null, BrailleCommand.Backspace, new SpeechEvent("backspace", SpeechEventKind.Deletion), suppress, diagnostic);
     }
 

@@ -497,13 +497,14 @@ public sealed class BrailleInputModeController
         readingChordUpgradeTimer?.Dispose();
         readingChordUpgradeTimer = new Timer(_ =>
         {
-            ResolvePendingParagraphRead();
+            dispatcher.Post(ResolvePendingParagraphRead);
         }, null, ReadingChordUpgradeWindow, Timeout.InfiniteTimeSpan);
     }
 
     /// <summary>
-    /// This runs on a thread-pool timer thread; the pending flag lets a cancel that arrives first
-    /// turn the callback into a no-op.
+    /// The timer hands this to the dispatcher rather than running it on a thread-pool thread, so it
+    /// takes its turn with the program's other input work; the pending flag lets a cancel that
+    /// arrives first turn it into a no-op.
     /// </summary>
     private void ResolvePendingParagraphRead()
     {
