@@ -1,5 +1,3 @@
-using NortaNo.Windows.Core.Translation;
-
 namespace NortaNo.Windows.Core.Translation;
 
 /// <summary>
