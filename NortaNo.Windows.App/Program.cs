@@ -412,7 +412,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     {
         // Passing a null table leaves the table choice to the controller for UEB at the given
         // grade.
-        controller.SetTranslationProfile(BrailleCode.UEB, grade, tableName: null);
+        controller.SetTranslationProfile(BrailleCode.Ueb, grade, tableName: null);
         UpdateGradeItems();
     }
 

@@ -6,7 +6,7 @@ namespace NortaNo.Windows.Core;
 
 /// <summary>
 /// Feeds keys to the chord state machine and turns each completed chord into a Unicode braille
-/// cell (U+2800 plus one bit per dot) or an action for the session buffer. Starts in QUERTY
+/// cell (U+2800 plus one bit per dot) or an action for the session buffer. Starts in UEB
 /// grade 1.
 /// </summary>
 public sealed class BrailleInputEngine
@@ -18,7 +18,7 @@ public sealed class BrailleInputEngine
     public BrailleInputEngine(IChordStateMachine chordStateMachine, IBrailleTranslator translator)
     {
         this.chordStateMachine = chordStateMachine;
-        buffer = new BrailleSessionBuffer(translator, BrailleCode.QUERTY, BrailleGrade.Grade1);
+        buffer = new BrailleSessionBuffer(translator, BrailleCode.Ueb, BrailleGrade.Grade1);
     }
 
     public BrailleCode Code => buffer.Code;

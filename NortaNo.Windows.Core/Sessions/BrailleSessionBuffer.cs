@@ -7,7 +7,7 @@ namespace NortaNo.Windows.Core.Sessions;
 
 /// <summary>
 /// Holds typed braille cells as the source of truth; visible text is always re-derived by
-/// translating them, and the pending fields only shape per-keystroke output in QUERTY grade 1 and
+/// translating them, and the pending fields only shape per-keystroke output in UEB grade 1 and
 /// grade 2.
 /// </summary>
 public sealed class BrailleSessionBuffer
@@ -396,12 +396,12 @@ public sealed class BrailleSessionBuffer
 
     private bool ShouldBufferGrade2()
     {
-        return code == BrailleCode.QUERTY && grade == BrailleGrade.Grade2;
+        return code == BrailleCode.Ueb && grade == BrailleGrade.Grade2;
     }
 
     private bool ShouldBufferGrade1Token()
     {
-        return code == BrailleCode.QUERTY && grade == BrailleGrade.Grade1;
+        return code == BrailleCode.Ueb && grade == BrailleGrade.Grade1;
     }
 
     private void ClearPendingGrade1Token()

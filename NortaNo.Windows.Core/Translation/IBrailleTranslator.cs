@@ -6,9 +6,7 @@ namespace NortaNo.Windows.Core.Translation;
 public enum BrailleCode
 {
     Ueb,
-    Seb,
-    QUERTY = Ueb,
-    UEB = Ueb
+    Seb
 }
 
 /// <summary>

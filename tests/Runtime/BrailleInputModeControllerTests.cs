@@ -153,7 +153,7 @@ public sealed class BrailleInputModeControllerTests : IDisposable
     [Fact]
     public void TranslationProfilesAreSpokenAndGrade2ContractsOnSpace()
     {
-        controller.SetTranslationProfile(BrailleCode.UEB, BrailleGrade.Grade1);
+        controller.SetTranslationProfile(BrailleCode.Ueb, BrailleGrade.Grade1);
         Assert.Equal(["UEB grade 1 selected"], desktop.Speech);
         Assert.Equal((BrailleCode.Ueb, BrailleGrade.Grade1), (controller.Code, controller.Grade));
         controller.Enable();
@@ -163,7 +163,7 @@ public sealed class BrailleInputModeControllerTests : IDisposable
         desktop.Chord(F, D, L);
         WaitForText("A(");
 
-        controller.SetTranslationProfile(BrailleCode.UEB, BrailleGrade.Grade2);
+        controller.SetTranslationProfile(BrailleCode.Ueb, BrailleGrade.Grade2);
         desktop.Chord(F);
         desktop.Chord(F, D);
         WaitForText("A(ab");
