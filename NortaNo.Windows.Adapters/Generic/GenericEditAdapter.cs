@@ -115,21 +115,21 @@ public sealed class GenericEditAdapter : IApplicationAdapter
     {
         return command switch
         {
-            BrailleCommand.DeleteBackward => this.Backspace(),
-            BrailleCommand.InsertNewline => this.Enter(),
+            BrailleCommand.Backspace => this.Backspace(),
+            BrailleCommand.Enter => this.Enter(),
             BrailleCommand.Space => this.Space(),
-            BrailleCommand.MoveCaretLeft => this.MovePreviousCharacter(),
-            BrailleCommand.MoveCaretRight => this.MoveNextCharacter(),
-            BrailleCommand.PreviousWord => this.MovePreviousWord(),
-            BrailleCommand.NextWord => this.MoveNextWord(),
-            BrailleCommand.PreviousLine => this.NavigateClearingPreview(this.textNavigator.MovePreviousLine, this.TryPreviousPhysicalLine, "No previous line."),
-            BrailleCommand.NextLine => this.NavigateClearingPreview(this.textNavigator.MoveNextLine, this.TryNextPhysicalLine, "No next line."),
+            BrailleCommand.MovePreviousCharacter => this.MovePreviousCharacter(),
+            BrailleCommand.MoveNextCharacter => this.MoveNextCharacter(),
+            BrailleCommand.MovePreviousWord => this.MovePreviousWord(),
+            BrailleCommand.MoveNextWord => this.MoveNextWord(),
+            BrailleCommand.MovePreviousLine => this.NavigateClearingPreview(this.textNavigator.MovePreviousLine, this.TryPreviousPhysicalLine, "No previous line."),
+            BrailleCommand.MoveNextLine => this.NavigateClearingPreview(this.textNavigator.MoveNextLine, this.TryNextPhysicalLine, "No next line."),
             BrailleCommand.MovePreviousParagraph => this.NavigateClearingPreview(this.textNavigator.MovePreviousParagraph, this.TryPreviousParagraph, "No previous paragraph."),
             BrailleCommand.MoveNextParagraph => this.NavigateClearingPreview(this.textNavigator.MoveNextParagraph, this.TryNextParagraph, "No next paragraph."),
             BrailleCommand.ReadPreviousWord or BrailleCommand.PracticeCurrentWord => this.TryPreviewPreviousWordFromSnapshot() ?? Unavailable(command),
             BrailleCommand.PracticeCurrentOrPreviousWord => this.TryMovePreviousWordFromSnapshot() ?? Unavailable(command),
             BrailleCommand.PracticeCurrentOrNextWord => this.TryMoveNextWordFromSnapshot() ?? Unavailable(command),
-            BrailleCommand.ReadWholeDocument => this.SpeakTextUnit(this.ReadFocused(reader => reader.GetDocumentText), SpeechEventKind.Text, "No text."),
+            BrailleCommand.ReadDocument => this.SpeakTextUnit(this.ReadFocused(reader => reader.GetDocumentText), SpeechEventKind.Text, "No text."),
             _ => Unavailable(command)
         };
     }
@@ -204,15 +204,15 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
     private AdapterCommandResult MovePreviousCharacter()
     {
-        var snapshotResult = this.TryNavigateFromSnapshot(BrailleCommand.BrailleMoveToPreviousCharacter);
+        var snapshotResult = this.TryNavigateFromSnapshot(BrailleCommand.MovePreviousCharacter);
         if (snapshotResult is not null)
         {
             return snapshotResult;
         }
 
-        if (this.navigationPreviewCommand != BrailleCommand.BrailleMoveToPreviousCharacter)
+        if (this.navigationPreviewCommand != BrailleCommand.MovePreviousCharacter)
         {
-            this.navigationPreviewCommand = BrailleCommand.BrailleMoveToPreviousCharacter;
+            this.navigationPreviewCommand = BrailleCommand.MovePreviousCharacter;
             var speech = this.SpeakNavigationCharacter(
                 this.ReadFocusedCharacter(reader => reader.GetCharacterBeforeCaret),
                 "Start of document.",
@@ -221,7 +221,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         }
 
         var boundaryPause = this.TryHandleLineBoundaryBeforeMove(
-            BrailleCommand.BrailleMoveToPreviousCharacter,
+            BrailleCommand.MovePreviousCharacter,
             direction: -1);
         if (boundaryPause is not null)
         {
@@ -235,7 +235,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
         this.currentTypedWord = string.Empty;
         this.ClearBoundaryPause();
-        var lineEdge = this.TrySpeakLineEdgeArrival(direction: -1, BrailleCommand.BrailleMoveToPreviousCharacter);
+        var lineEdge = this.TrySpeakLineEdgeArrival(direction: -1, BrailleCommand.MovePreviousCharacter);
         if (lineEdge is not null)
         {
             return lineEdge;
@@ -249,7 +249,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
     private AdapterCommandResult MoveNextCharacter()
     {
-        var snapshotResult = this.TryNavigateFromSnapshot(BrailleCommand.BrailleMoveToNextCharacter);
+        var snapshotResult = this.TryNavigateFromSnapshot(BrailleCommand.MoveNextCharacter);
         if (snapshotResult is not null)
         {
             return snapshotResult;
@@ -257,7 +257,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
         this.ClearNavigationPreviewCommand();
         var boundaryPause = this.TryHandleLineBoundaryBeforeMove(
-            BrailleCommand.BrailleMoveToNextCharacter,
+            BrailleCommand.MoveNextCharacter,
             direction: 1);
         if (boundaryPause is not null)
         {
@@ -271,7 +271,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
         this.currentTypedWord = string.Empty;
         this.ClearBoundaryPause();
-        var lineEdge = this.TrySpeakLineEdgeArrival(direction: 1, BrailleCommand.BrailleMoveToNextCharacter);
+        var lineEdge = this.TrySpeakLineEdgeArrival(direction: 1, BrailleCommand.MoveNextCharacter);
         if (lineEdge is not null)
         {
             return lineEdge;
@@ -285,15 +285,15 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
     private AdapterCommandResult MovePreviousWord()
     {
-        var snapshotResult = this.TryNavigateFromSnapshot(BrailleCommand.BrailleMoveToPreviousWord);
+        var snapshotResult = this.TryNavigateFromSnapshot(BrailleCommand.MovePreviousWord);
         if (snapshotResult is not null)
         {
             return snapshotResult;
         }
 
-        if (this.navigationPreviewCommand != BrailleCommand.BrailleMoveToPreviousWord)
+        if (this.navigationPreviewCommand != BrailleCommand.MovePreviousWord)
         {
-            this.navigationPreviewCommand = BrailleCommand.BrailleMoveToPreviousWord;
+            this.navigationPreviewCommand = BrailleCommand.MovePreviousWord;
 
             var word = this.ReadFocused(reader => reader.GetCurrentWord)
                        ?? this.ReadFocused(reader => reader.GetWordAtCaret);
@@ -307,7 +307,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
         this.currentTypedWord = string.Empty;
         this.ClearBoundaryPause();
-        var lineEdge = this.TrySpeakLineEdgeArrival(direction: -1, BrailleCommand.BrailleMoveToPreviousWord);
+        var lineEdge = this.TrySpeakLineEdgeArrival(direction: -1, BrailleCommand.MovePreviousWord);
         if (lineEdge is not null)
         {
             return lineEdge;
@@ -320,7 +320,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
 
     private AdapterCommandResult MoveNextWord()
     {
-        var snapshotResult = this.TryNavigateFromSnapshot(BrailleCommand.BrailleMoveToNextWord);
+        var snapshotResult = this.TryNavigateFromSnapshot(BrailleCommand.MoveNextWord);
         if (snapshotResult is not null)
         {
             return snapshotResult;
@@ -484,7 +484,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         }
 
         var boundaryPause = this.TryHandleLineBoundaryBeforeMove(
-            BrailleCommand.BrailleMoveToPreviousWord,
+            BrailleCommand.MovePreviousWord,
             direction: -1,
             snapshot);
         if (boundaryPause is not null)
@@ -505,7 +505,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         }
 
         return this.MoveToSnapshotUnit(
-            BrailleCommand.BrailleMoveToPreviousWord,
+            BrailleCommand.MovePreviousWord,
             snapshot,
             unit.Value,
             SpeechEventKind.Word);
@@ -520,7 +520,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         }
 
         var boundaryPause = this.TryHandleLineBoundaryBeforeMove(
-            BrailleCommand.BrailleMoveToNextWord,
+            BrailleCommand.MoveNextWord,
             direction: 1,
             snapshot);
         if (boundaryPause is not null)
@@ -541,7 +541,7 @@ public sealed class GenericEditAdapter : IApplicationAdapter
         }
 
         return this.MoveToSnapshotUnit(
-            BrailleCommand.BrailleMoveToNextWord,
+            BrailleCommand.MoveNextWord,
             snapshot,
             unit.Value,
             SpeechEventKind.Word);

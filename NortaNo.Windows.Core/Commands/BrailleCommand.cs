@@ -37,20 +37,5 @@ public enum BrailleCommand
     PracticeCurrentWord,
     PracticeCurrentOrPreviousWord,
     PracticeCurrentOrNextWord,
-    ScratchLast,
-    DeleteBackward = Backspace,
-    InsertNewline = Enter,
-    MoveCaretLeft = MovePreviousCharacter,
-    PreviousCharacter = MovePreviousCharacter,
-    BrailleMoveToPreviousCharacter = MovePreviousCharacter,
-    MoveCaretRight = MoveNextCharacter,
-    NextCharacter = MoveNextCharacter,
-    BrailleMoveToNextCharacter = MoveNextCharacter,
-    PreviousWord = MovePreviousWord,
-    BrailleMoveToPreviousWord = MovePreviousWord,
-    NextWord = MoveNextWord,
-    BrailleMoveToNextWord = MoveNextWord,
-    PreviousLine = MovePreviousLine,
-    NextLine = MoveNextLine,
-    ReadWholeDocument = ReadDocument
+    ScratchLast
 }

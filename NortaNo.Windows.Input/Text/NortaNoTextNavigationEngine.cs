@@ -11,8 +11,8 @@ namespace NortaNo.Windows.Input.Text;
 public sealed class NortaNoTextNavigationEngine
 {
     /// <summary>
-    /// Only PreviousCharacter and PreviousWord set this; any forward move sets it to None, so the
-    /// next backward press previews again.
+    /// Only MovePreviousCharacter and MovePreviousWord set this; any forward move sets it to None,
+    /// so the next backward press previews again.
     /// </summary>
     private BrailleCommand previewCommand;
     /// <summary>
@@ -40,18 +40,18 @@ public sealed class NortaNoTextNavigationEngine
             this.Reset();
             return command switch
             {
-                BrailleCommand.PreviousCharacter or BrailleCommand.PreviousWord => Result(snapshot, 0, "Start of document.", SpeechEventKind.Text),
-                BrailleCommand.NextCharacter or BrailleCommand.NextWord => Result(snapshot, 0, "End of document.", SpeechEventKind.Text),
+                BrailleCommand.MovePreviousCharacter or BrailleCommand.MovePreviousWord => Result(snapshot, 0, "Start of document.", SpeechEventKind.Text),
+                BrailleCommand.MoveNextCharacter or BrailleCommand.MoveNextWord => Result(snapshot, 0, "End of document.", SpeechEventKind.Text),
                 _ => null
             };
         }
 
         return command switch
         {
-            BrailleCommand.PreviousCharacter => this.MovePreviousCharacter(snapshot),
-            BrailleCommand.NextCharacter => this.MoveNextCharacter(snapshot),
-            BrailleCommand.PreviousWord => this.MovePreviousWord(snapshot),
-            BrailleCommand.NextWord => this.MoveNextWord(snapshot),
+            BrailleCommand.MovePreviousCharacter => this.MovePreviousCharacter(snapshot),
+            BrailleCommand.MoveNextCharacter => this.MoveNextCharacter(snapshot),
+            BrailleCommand.MovePreviousWord => this.MovePreviousWord(snapshot),
+            BrailleCommand.MoveNextWord => this.MoveNextWord(snapshot),
             _ => null
         };
     }
@@ -63,14 +63,14 @@ public sealed class NortaNoTextNavigationEngine
     private TextNavigationResult MovePreviousCharacter(TextContextSnapshot snapshot)
     {
         var caret = ClampCaret(snapshot);
-        if (this.previewCommand != BrailleCommand.PreviousCharacter)
+        if (this.previewCommand != BrailleCommand.MovePreviousCharacter)
         {
-            this.previewCommand = BrailleCommand.PreviousCharacter;
+            this.previewCommand = BrailleCommand.MovePreviousCharacter;
             this.pendingBoundaryPause = null;
             // Record the pause here so the next press hits the "Previous line." branch of
             // TryResolveLineBoundaryBeforeMove and crosses the newline instead of pausing again.
             if (caret > 0 && snapshot.Text[caret - 1] == '\n')
-                this.pendingBoundaryPause = new BoundaryPause(BrailleCommand.PreviousCharacter, caret, "Previous line.");
+                this.pendingBoundaryPause = new BoundaryPause(BrailleCommand.MovePreviousCharacter, caret, "Previous line.");
             return caret > 0
                 ? CharacterResult(snapshot, caret, snapshot.Text[caret - 1], backward: true)
                 : Result(snapshot, caret, "Start of document.", SpeechEventKind.Text);
@@ -78,7 +78,7 @@ public sealed class NortaNoTextNavigationEngine
 
         // Must run before the move: at a line start the press stops at the edge or crosses it
         // rather than stepping a character.
-        var boundaryBeforeMove = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.PreviousCharacter, snapshot, direction: -1);
+        var boundaryBeforeMove = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.MovePreviousCharacter, snapshot, direction: -1);
         if (boundaryBeforeMove is not null)
             return boundaryBeforeMove;
 
@@ -98,7 +98,7 @@ public sealed class NortaNoTextNavigationEngine
             return Result(snapshot, 0, "Start of document.", SpeechEventKind.Text);
         }
 
-        var edgeArrival = this.TryResolveLineEdgeArrival(BrailleCommand.PreviousCharacter, snapshot, target, direction: -1);
+        var edgeArrival = this.TryResolveLineEdgeArrival(BrailleCommand.MovePreviousCharacter, snapshot, target, direction: -1);
         if (edgeArrival is not null)
             return edgeArrival;
 
@@ -115,7 +115,7 @@ public sealed class NortaNoTextNavigationEngine
     {
         this.previewCommand = BrailleCommand.None;
         var caret = ClampCaret(snapshot);
-        var boundaryBeforeMove = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.NextCharacter, snapshot, direction: 1);
+        var boundaryBeforeMove = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.MoveNextCharacter, snapshot, direction: 1);
         if (boundaryBeforeMove is not null)
             return boundaryBeforeMove;
 
@@ -127,7 +127,7 @@ public sealed class NortaNoTextNavigationEngine
 
         var target = caret + 1;
         this.ClearBoundaryPause();
-        var edgeArrival = this.TryResolveLineEdgeArrival(BrailleCommand.NextCharacter, snapshot, target, direction: 1);
+        var edgeArrival = this.TryResolveLineEdgeArrival(BrailleCommand.MoveNextCharacter, snapshot, target, direction: 1);
         if (edgeArrival is not null)
             return edgeArrival;
 
@@ -146,7 +146,7 @@ public sealed class NortaNoTextNavigationEngine
         // first line resolves to "Start of document.".
         if (caret <= 0)
         {
-            var boundaryBeforeMove = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.PreviousWord, snapshot, direction: -1);
+            var boundaryBeforeMove = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.MovePreviousWord, snapshot, direction: -1);
             if (boundaryBeforeMove is not null)
                 return boundaryBeforeMove;
 
@@ -154,9 +154,9 @@ public sealed class NortaNoTextNavigationEngine
             return Result(snapshot, caret, "Start of document.", SpeechEventKind.Text);
         }
 
-        if (this.previewCommand != BrailleCommand.PreviousWord)
+        if (this.previewCommand != BrailleCommand.MovePreviousWord)
         {
-            this.previewCommand = BrailleCommand.PreviousWord;
+            this.previewCommand = BrailleCommand.MovePreviousWord;
             this.pendingBoundaryPause = null;
             var currentWord = FindWordBeforeOrTouching(snapshot.Text, caret);
             return currentWord is { } current
@@ -164,7 +164,7 @@ public sealed class NortaNoTextNavigationEngine
                 : Result(snapshot, caret, "No previous word.", SpeechEventKind.Navigation);
         }
 
-        var boundary = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.PreviousWord, snapshot, direction: -1);
+        var boundary = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.MovePreviousWord, snapshot, direction: -1);
         if (boundary is not null)
             return boundary;
 
@@ -181,14 +181,14 @@ public sealed class NortaNoTextNavigationEngine
             return Result(snapshot, caret, "No previous word.", SpeechEventKind.Navigation);
         }
 
-        return UnitResult(BrailleCommand.PreviousWord, snapshot, unit.Value, SpeechEventKind.Navigation);
+        return UnitResult(BrailleCommand.MovePreviousWord, snapshot, unit.Value, SpeechEventKind.Navigation);
     }
 
     private TextNavigationResult MoveNextWord(TextContextSnapshot snapshot)
     {
         this.previewCommand = BrailleCommand.None;
         var caret = ClampCaret(snapshot);
-        var boundaryBeforeMove = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.NextWord, snapshot, direction: 1);
+        var boundaryBeforeMove = this.TryResolveLineBoundaryBeforeMove(BrailleCommand.MoveNextWord, snapshot, direction: 1);
         if (boundaryBeforeMove is not null)
             return boundaryBeforeMove;
 
@@ -205,7 +205,7 @@ public sealed class NortaNoTextNavigationEngine
             return Result(snapshot, caret, "No next word.", SpeechEventKind.Navigation);
         }
 
-        return UnitResult(BrailleCommand.NextWord, snapshot, unit.Value, SpeechEventKind.Navigation);
+        return UnitResult(BrailleCommand.MoveNextWord, snapshot, unit.Value, SpeechEventKind.Navigation);
     }
 
     /// <summary>
@@ -234,9 +234,9 @@ public sealed class NortaNoTextNavigationEngine
         var text = snapshot.Text;
         var caret = ClampCaret(snapshot);
         var line = FindLineRange(text, caret);
-        // Caret directly after a newline with PreviousCharacter: crossing moves to caret - 1, onto
-        // the newline itself.
-        if (direction < 0 && command == BrailleCommand.PreviousCharacter && caret > 0 && caret == line.Start && text[caret - 1] == '\n')
+        // Caret directly after a newline with MovePreviousCharacter: crossing moves to caret - 1,
+        // onto the newline itself.
+        if (direction < 0 && command == BrailleCommand.MovePreviousCharacter && caret > 0 && caret == line.Start && text[caret - 1] == '\n')
         {
             if (this.IsPendingBoundary(command, caret, "Previous line."))
             {

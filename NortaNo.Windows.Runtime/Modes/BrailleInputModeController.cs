@@ -297,7 +297,7 @@ public sealed class BrailleInputModeController
             log?.Info($"Executing {result.Command} through adapter {adapter.Name}.");
 
             // Capture the character before deletion so we don't depend on late UIA reads.
-            if (result.Command == BrailleCommand.DeleteBackward && focusedControl is not null)
+            if (result.Command == BrailleCommand.Backspace && focusedControl is not null)
             {
                 // Up to 6 reads 30 ms apart (about 180 ms at most) wait for the accessibility text
                 // to settle; the loop stops at the first character found.
@@ -345,7 +345,7 @@ public sealed class BrailleInputModeController
             }
 
             // If deleting backward, announce the captured deleted char immediately to avoid timeouts
-            if (result.Command == BrailleCommand.DeleteBackward)
+            if (result.Command == BrailleCommand.Backspace)
             {
                 if (preReadDeletedCharacter.HasValue)
                 {
@@ -382,7 +382,7 @@ public sealed class BrailleInputModeController
         var speech = adapterResult?.Speech ?? result.Speech;
         // For newline the finished word is spoken first without interrupting, then "enter" is
         // queued after it; "enter" interrupts only when there was no word to say.
-        if (result.Command == BrailleCommand.InsertNewline)
+        if (result.Command == BrailleCommand.Enter)
         {
             var punctuationSpeech = preActionSpeech ?? adapterResult?.Speech ?? CreateCompletedWordWithAttachedPunctuationSpeechFromEngine();
             if (punctuationSpeech is not null)
@@ -514,7 +514,7 @@ public sealed class BrailleInputModeController
         }
 
         readingChordParagraphPending = false;
-        HandleCommand(BrailleCommand.ReadWholeDocument);
+        HandleCommand(BrailleCommand.ReadDocument);
     }
 
     private void CancelPendingParagraphRead()
@@ -579,10 +579,10 @@ public sealed class BrailleInputModeController
 
         command = input.VirtualKey switch
         {
-            VkLeft => backspaceKeyDown ? BrailleCommand.PreviousWord : BrailleCommand.MoveCaretLeft,
-            VkRight => backspaceKeyDown ? BrailleCommand.NextWord : BrailleCommand.MoveCaretRight,
-            VkUp => backspaceKeyDown ? BrailleCommand.PracticeCurrentOrPreviousWord : BrailleCommand.PreviousLine,
-            VkDown => backspaceKeyDown ? BrailleCommand.PracticeCurrentOrNextWord : BrailleCommand.NextLine,
+            VkLeft => backspaceKeyDown ? BrailleCommand.MovePreviousWord : BrailleCommand.MovePreviousCharacter,
+            VkRight => backspaceKeyDown ? BrailleCommand.MoveNextWord : BrailleCommand.MoveNextCharacter,
+            VkUp => backspaceKeyDown ? BrailleCommand.PracticeCurrentOrPreviousWord : BrailleCommand.MovePreviousLine,
+            VkDown => backspaceKeyDown ? BrailleCommand.PracticeCurrentOrNextWord : BrailleCommand.MoveNextLine,
             _ => BrailleCommand.None
         };
 
@@ -651,11 +651,11 @@ public sealed class BrailleInputModeController
 
         // Moving right at the end of a line: the first press only announces the edge,
         // a second consecutive press moves on to the next line.
-        if (cmd == BrailleCommand.MoveCaretRight && idx == lineEnd && idx < text.Length)
+        if (cmd == BrailleCommand.MoveNextCharacter && idx == lineEnd && idx < text.Length)
         {
-            if (navigationPreviewCommand != BrailleCommand.MoveCaretRight)
+            if (navigationPreviewCommand != BrailleCommand.MoveNextCharacter)
             {
-                navigationPreviewCommand = BrailleCommand.MoveCaretRight;
+                navigationPreviewCommand = BrailleCommand.MoveNextCharacter;
                 speechCoordinator.Publish(new SpeechEvent("End of line.", SpeechEventKind.Enter, Interrupt: true));
                 return true;
             }
@@ -671,11 +671,11 @@ public sealed class BrailleInputModeController
 
         // Moving left at the start of a line: the first press only announces the edge,
         // a second consecutive press moves on to the previous line.
-        if (cmd == BrailleCommand.MoveCaretLeft && idx == lineStart && idx > 0)
+        if (cmd == BrailleCommand.MovePreviousCharacter && idx == lineStart && idx > 0)
         {
-            if (navigationPreviewCommand != BrailleCommand.MoveCaretLeft)
+            if (navigationPreviewCommand != BrailleCommand.MovePreviousCharacter)
             {
-                navigationPreviewCommand = BrailleCommand.MoveCaretLeft;
+                navigationPreviewCommand = BrailleCommand.MovePreviousCharacter;
                 speechCoordinator.Publish(new SpeechEvent("Start of line.", SpeechEventKind.Enter, Interrupt: true));
                 return true;
             }
@@ -912,13 +912,13 @@ public sealed class BrailleInputModeController
         ];
         string[] boundaryMessages = ["end of document.", "end of document"];
 
-        if (command == BrailleCommand.DeleteBackward &&
+        if (command == BrailleCommand.Backspace &&
             genericDeleteMessages.Contains(text, StringComparer.OrdinalIgnoreCase))
         {
             return true;
         }
 
-        if ((command == BrailleCommand.PreviousWord || command == BrailleCommand.NextWord) &&
+        if ((command == BrailleCommand.MovePreviousWord || command == BrailleCommand.MoveNextWord) &&
             (genericNavigationMessages.Contains(text, StringComparer.OrdinalIgnoreCase) ||
              boundaryMessages.Contains(text, StringComparer.OrdinalIgnoreCase)))
         {
@@ -948,9 +948,9 @@ public sealed class BrailleInputModeController
         {
             return command switch
             {
-                BrailleCommand.DeleteBackward => CreateDeletedCharacterSpeech(preDeletedCharacter),
-                BrailleCommand.PreviousWord or BrailleCommand.NextWord => CreateWordSpeech(command),
-                BrailleCommand.MoveCaretLeft or BrailleCommand.MoveCaretRight => CreateCharacterSpeech(command),
+                BrailleCommand.Backspace => CreateDeletedCharacterSpeech(preDeletedCharacter),
+                BrailleCommand.MovePreviousWord or BrailleCommand.MoveNextWord => CreateWordSpeech(command),
+                BrailleCommand.MovePreviousCharacter or BrailleCommand.MoveNextCharacter => CreateCharacterSpeech(command),
                 _ => null
             };
         }
@@ -995,7 +995,7 @@ public sealed class BrailleInputModeController
         {
             // Previous-word prefers the current word and next-word the word at the caret, each
             // falling back to the other reader.
-            var raw = command == BrailleCommand.PreviousWord
+            var raw = command == BrailleCommand.MovePreviousWord
                 ? (textContextReader.GetCurrentWord(focusedControl!) ?? textContextReader.GetWordAtCaret(focusedControl!))
                 : (textContextReader.GetWordAtCaret(focusedControl!) ?? textContextReader.GetCurrentWord(focusedControl!));
 
@@ -1108,7 +1108,7 @@ public sealed class BrailleInputModeController
         for (var attempt = 0; attempt < 3; attempt++)
         {
             // When moving left, announce the character before the caret
-            var character = command == BrailleCommand.MoveCaretLeft
+            var character = command == BrailleCommand.MovePreviousCharacter
                 ? textContextReader.GetCharacterBeforeCaret(focusedControl!)
                 : textContextReader.GetCharacterAtCaret(focusedControl!);
             if (character.HasValue)
@@ -1240,7 +1240,7 @@ public sealed class BrailleInputModeController
 
     private static bool IsCaretMovingCommand(BrailleCommand command)
     {
-        return command is BrailleCommand.MoveCaretLeft or BrailleCommand.MoveCaretRight or BrailleCommand.PreviousWord or BrailleCommand.NextWord or BrailleCommand.PreviousLine or BrailleCommand.NextLine or BrailleCommand.PracticeCurrentOrPreviousWord or BrailleCommand.PracticeCurrentOrNextWord;
+        return command is BrailleCommand.MovePreviousCharacter or BrailleCommand.MoveNextCharacter or BrailleCommand.MovePreviousWord or BrailleCommand.MoveNextWord or BrailleCommand.MovePreviousLine or BrailleCommand.MoveNextLine or BrailleCommand.PracticeCurrentOrPreviousWord or BrailleCommand.PracticeCurrentOrNextWord;
     }
 
     /// <summary>
@@ -1378,18 +1378,18 @@ public sealed class BrailleInputModeController
     {
         switch (command)
         {
-            case BrailleCommand.DeleteBackward when currentTypedWord.Length > 0:
+            case BrailleCommand.Backspace when currentTypedWord.Length > 0:
                 currentTypedWord = currentTypedWord[..^1];
                 break;
             case BrailleCommand.Space:
-            case BrailleCommand.InsertNewline:
+            case BrailleCommand.Enter:
             case BrailleCommand.ScratchLast:
-            case BrailleCommand.MoveCaretLeft:
-            case BrailleCommand.MoveCaretRight:
-            case BrailleCommand.PreviousWord:
-            case BrailleCommand.NextWord:
-            case BrailleCommand.PreviousLine:
-            case BrailleCommand.NextLine:
+            case BrailleCommand.MovePreviousCharacter:
+            case BrailleCommand.MoveNextCharacter:
+            case BrailleCommand.MovePreviousWord:
+            case BrailleCommand.MoveNextWord:
+            case BrailleCommand.MovePreviousLine:
+            case BrailleCommand.MoveNextLine:
             case BrailleCommand.PracticeCurrentOrPreviousWord:
             case BrailleCommand.PracticeCurrentOrNextWord:
                 currentTypedWord = string.Empty;

@@ -50,11 +50,11 @@ public sealed class AdapterTests : IDisposable
 
         Assert.True(adapter.ExecuteCommand(BrailleCommand.Space).Handled);
         adapter.InsertText("nox");
-        Assert.Equal("letter x deleted", adapter.ExecuteCommand(BrailleCommand.DeleteBackward).Speech!.Text);
+        Assert.Equal("letter x deleted", adapter.ExecuteCommand(BrailleCommand.Backspace).Speech!.Text);
         adapter.InsertText("w");
         Assert.Equal("now", adapter.ExecuteCommand(BrailleCommand.Space).Speech!.Text);
         adapter.InsertText("ok!");
-        Assert.Equal("ok!", adapter.ExecuteCommand(BrailleCommand.InsertNewline).Speech!.Text);
+        Assert.Equal("ok!", adapter.ExecuteCommand(BrailleCommand.Enter).Speech!.Text);
         Assert.Equal(("hello now ok!\n", 14), (desktop.Text, desktop.Caret));
 
         var unsupported = adapter.ExecuteCommand(BrailleCommand.ToggleBold);
@@ -74,24 +74,24 @@ public sealed class AdapterTests : IDisposable
             return result.Speech?.Text ?? result.Message!;
         }
 
-        Assert.Equal("ab cd\nef", Speak(BrailleCommand.ReadWholeDocument));
+        Assert.Equal("ab cd\nef", Speak(BrailleCommand.ReadDocument));
         Assert.Equal("cd", Speak(BrailleCommand.ReadPreviousWord));
-        Assert.Equal("d", Speak(BrailleCommand.MoveCaretLeft));
-        Assert.Equal("cd", Speak(BrailleCommand.PreviousWord));
-        Assert.Equal("End of line.", Speak(BrailleCommand.MoveCaretRight));
-        Assert.Equal("Next line.", Speak(BrailleCommand.MoveCaretRight));
+        Assert.Equal("d", Speak(BrailleCommand.MovePreviousCharacter));
+        Assert.Equal("cd", Speak(BrailleCommand.MovePreviousWord));
+        Assert.Equal("End of line.", Speak(BrailleCommand.MoveNextCharacter));
+        Assert.Equal("Next line.", Speak(BrailleCommand.MoveNextCharacter));
 
         desktop.SetField("ab cd\nef", 0);
-        Assert.Equal("Start of document.", Speak(BrailleCommand.MoveCaretLeft));
-        Assert.Equal("a", Speak(BrailleCommand.MoveCaretRight));
+        Assert.Equal("Start of document.", Speak(BrailleCommand.MovePreviousCharacter));
+        Assert.Equal("a", Speak(BrailleCommand.MoveNextCharacter));
         desktop.SetField("ab cd\nef", 8);
-        Assert.Equal("End of line.", Speak(BrailleCommand.MoveCaretRight));
-        Assert.Equal("End of document.", Speak(BrailleCommand.MoveCaretRight));
-        Assert.Equal("ef", Speak(BrailleCommand.PreviousLine));
+        Assert.Equal("End of line.", Speak(BrailleCommand.MoveNextCharacter));
+        Assert.Equal("End of document.", Speak(BrailleCommand.MoveNextCharacter));
+        Assert.Equal("ef", Speak(BrailleCommand.MovePreviousLine));
 
         // A sign standing alone between blanks is crossed on the way to the word before it.
         desktop.SetField("one = two", 5);
-        Assert.Equal("No previous word.", Speak(BrailleCommand.PreviousWord));
-        Assert.Equal("one", Speak(BrailleCommand.PreviousWord));
+        Assert.Equal("No previous word.", Speak(BrailleCommand.MovePreviousWord));
+        Assert.Equal("one", Speak(BrailleCommand.MovePreviousWord));
     }
 }

@@ -33,12 +33,12 @@ public sealed class BrailleInputEngineTests
         Chord(BrailleKey.Dot6);
         Assert.Equal("A", Chord(BrailleKey.Dot1).TextToInsert);
         Assert.Equal("B", Chord(BrailleKey.Dot1, BrailleKey.Dot2).TextToInsert);
-        Assert.Equal(BrailleCommand.DeleteBackward, Tap(BrailleKey.Dot7).Command);
+        Assert.Equal(BrailleCommand.Backspace, Tap(BrailleKey.Dot7).Command);
         Assert.Equal("C", Chord(BrailleKey.Dot1, BrailleKey.Dot4).TextToInsert);
 
-        Assert.Equal(BrailleCommand.DeleteBackward, Tap(BrailleKey.Dot7).Command);
+        Assert.Equal(BrailleCommand.Backspace, Tap(BrailleKey.Dot7).Command);
         Assert.Equal(BrailleCommand.Space, Tap(BrailleKey.Dot9).Command);
-        Assert.Equal(BrailleCommand.InsertNewline, Tap(BrailleKey.Dot8).Command);
+        Assert.Equal(BrailleCommand.Enter, Tap(BrailleKey.Dot8).Command);
     }
 
     [Fact]
