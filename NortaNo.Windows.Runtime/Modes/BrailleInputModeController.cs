@@ -301,9 +301,9 @@ public sealed class BrailleInputModeController
             {
                 // Up to 6 reads 30 ms apart (about 180 ms at most) wait for the accessibility text
                 // to settle; the loop stops at the first character found.
-                var deleteAttempts = (int nothing) =>
+                var readCharacterBeforeCaret = (int attempts) =>
                 {
-                    for (int i = 0; i < nothing; i++)
+                    for (int i = 0; i < attempts; i++)
                     {
                         char? ch = textContextReader.GetCharacterBeforeCaret(focusedControl);
                         if (ch.HasValue)
@@ -316,20 +316,19 @@ public sealed class BrailleInputModeController
                 };
                 // Read failures are swallowed because spoken feedback must never stop the delete
                 // itself from running.
-                try { deleteAttempts(6); } catch { }
+                try { readCharacterBeforeCaret(6); } catch { }
 
                 // If the live control gave nothing, the engine's own copy of the visible text
-                // supplies the character; idx must be in 1..Length, so a caret at 0 yields no
-                // character.
+                // supplies the character; the index must be in 1..Length, so a caret at 0 yields
+                // no character.
                 if (preReadDeletedCharacter == null)
                 {
                     try
                     {
-                        var (vis, idx) = engine.GetVisibleTextAndIndex();
-                        var visText = vis ?? string.Empty;
-                        if (idx > 0 && idx <= visText.Length)
+                        var (visibleText, visibleIndex) = engine.GetVisibleTextAndIndex();
+                        if (visibleIndex > 0 && visibleIndex <= visibleText.Length)
                         {
-                            preReadDeletedCharacter = visText[idx - 1];
+                            preReadDeletedCharacter = visibleText[visibleIndex - 1];
                         }
                     }
                     catch { }
@@ -618,7 +617,7 @@ public sealed class BrailleInputModeController
         // pending braille-derived text doesn't race the movement and put text in the wrong place.
         if (IsCaretMovingCommand(command))
         {
-                engine.CancelPendingInput(ChordResetReason.FocusChanged);
+            engine.CancelPendingInput(ChordResetReason.FocusChanged);
         }
 
         DispatchCommand(command, adapter);
@@ -813,17 +812,17 @@ public sealed class BrailleInputModeController
         {
             var start = idx - 1;
             while (start >= 0 && IsWordChar(text[start])) start--;
-            var s = start + 1;
-            var e = idx - 1;
-            return text.Substring(s, e - s + 1);
+            var wordStart = start + 1;
+            var wordEnd = idx - 1;
+            return text.Substring(wordStart, wordEnd - wordStart + 1);
         }
 
         // Else find next word from idx
         var i = idx;
         while (i < text.Length && char.IsWhiteSpace(text[i])) i++;
-        var wordStart2 = i;
+        var nextWordStart = i;
         while (i < text.Length && IsWordChar(text[i])) i++;
-        if (wordStart2 < i) return text.Substring(wordStart2, i - wordStart2);
+        if (nextWordStart < i) return text.Substring(nextWordStart, i - nextWordStart);
         return string.Empty;
     }
 
