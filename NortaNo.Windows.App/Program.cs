@@ -160,7 +160,7 @@ internal static class Program
     private static IDiagnosticLog CreateLog(IAppPaths appPaths)
     {
         // The second argument caps the log file at 1 MiB (1024 * 1024 = 1,048,576 bytes).
-        return new FileDiagnosticLog(appPaths.LogPath, 1024 * 1024);
+        return new FileDiagnosticLog(appPaths.LogPath, FileDiagnosticLog.DefaultMaxBytes);
     }
 
     private static NortaNoLicenseManager CreateLicenseManager(
