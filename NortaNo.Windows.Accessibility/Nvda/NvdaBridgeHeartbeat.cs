@@ -15,6 +15,4 @@ public sealed record NvdaBridgeHeartbeat(
     string? AddonVersion = null,
     int? NvdaPid = null,
     int? PollIntervalMs = null,
-    bool AppSleep = false)
-{
-}
+    bool AppSleep = false);
