@@ -37,7 +37,7 @@ public sealed class BrailleInputModeController
     private bool backspaceUsedAsModifier;
     private bool enterKeyDown;
     private bool spaceKeyDown;
-    private bool readingChordParagraphPending;
+    private bool readingChordDocumentPending;
     private Timer? readingChordUpgradeTimer;
     private BrailleCommand navigationPreviewCommand = BrailleCommand.None;
     private string currentTypedWord = string.Empty;
@@ -98,7 +98,7 @@ public sealed class BrailleInputModeController
         enterKeyDown = false;
         spaceKeyDown = false;
         currentTypedWord = string.Empty;
-        CancelPendingParagraphRead();
+        CancelPendingDocumentRead();
         engine.Reset(ChordResetReason.NortaNoModeChange);
         PublishNvdaInputModeState();
     }
@@ -465,9 +465,9 @@ public sealed class BrailleInputModeController
         // becomes practice-current-word and the pending whole-document read is dropped.
         if (key == BrailleKey.Dot2)
         {
-            if (readingChordParagraphPending)
+            if (readingChordDocumentPending)
             {
-                CancelPendingParagraphRead();
+                CancelPendingDocumentRead();
                 HandleCommand(BrailleCommand.PracticeCurrentWord);
             }
             else
@@ -479,9 +479,9 @@ public sealed class BrailleInputModeController
 
         // Dot7+Dot3 waits ReadingChordUpgradeWindow (220 ms) for a following Dot2 before reading
         // the whole document; repeated Dot3 presses do not restart the wait.
-        if (!readingChordParagraphPending)
+        if (!readingChordDocumentPending)
         {
-            SchedulePendingParagraphRead();
+            SchedulePendingDocumentRead();
         }
 
         return true;
@@ -490,13 +490,13 @@ public sealed class BrailleInputModeController
     /// <summary>
     /// A fresh one-shot timer replaces any earlier one, so at most one pending read can fire.
     /// </summary>
-    private void SchedulePendingParagraphRead()
+    private void SchedulePendingDocumentRead()
     {
-        readingChordParagraphPending = true;
+        readingChordDocumentPending = true;
         readingChordUpgradeTimer?.Dispose();
         readingChordUpgradeTimer = new Timer(_ =>
         {
-            dispatcher.Post(ResolvePendingParagraphRead);
+            dispatcher.Post(ResolvePendingDocumentRead);
         }, null, ReadingChordUpgradeWindow, Timeout.InfiniteTimeSpan);
     }
 
@@ -505,20 +505,20 @@ public sealed class BrailleInputModeController
     /// takes its turn with the program's other input work; the pending flag lets a cancel that
     /// arrives first turn it into a no-op.
     /// </summary>
-    private void ResolvePendingParagraphRead()
+    private void ResolvePendingDocumentRead()
     {
-        if (!readingChordParagraphPending)
+        if (!readingChordDocumentPending)
         {
             return;
         }
 
-        readingChordParagraphPending = false;
+        readingChordDocumentPending = false;
         HandleCommand(BrailleCommand.ReadDocument);
     }
 
-    private void CancelPendingParagraphRead()
+    private void CancelPendingDocumentRead()
     {
-        readingChordParagraphPending = false;
+        readingChordDocumentPending = false;
         readingChordUpgradeTimer?.Dispose();
         readingChordUpgradeTimer = null;
     }
@@ -1134,7 +1134,7 @@ public sealed class BrailleInputModeController
         backspaceUsedAsModifier = false;
         enterKeyDown = false;
         spaceKeyDown = false;
-        CancelPendingParagraphRead();
+        CancelPendingDocumentRead();
         log?.Info("Focus changed: " + DescribeFocus(nextFocus) + ".");
         // The engine and the typed word survive focus events within the same editable surface, so
         // spurious focus changes do not lose a half-typed word.
@@ -1160,7 +1160,7 @@ public sealed class BrailleInputModeController
         backspaceUsedAsModifier = false;
         enterKeyDown = false;
         spaceKeyDown = false;
-        CancelPendingParagraphRead();
+        CancelPendingDocumentRead();
     }
 
     private void PublishNvdaInputModeState()
